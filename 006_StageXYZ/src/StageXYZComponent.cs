@@ -41,6 +41,8 @@ namespace StageXYZ
         private static readonly IImmutableList<double> MinTileOverlapOptions = ImmutableList.Create(7.0, 10.0, 15.0);
         
         private VirtualHandControllerWindow? _virtualHandControllerWindow;
+        // Set once a window has been opened, so Dispose reaches the window type only with a UI.
+        private bool _hasOpenedVirtualHandControllerWindow;
         private VirtualHandControllerViewModel? _virtualHandControllerViewModel;
 
         public StageXYZViewModel ViewModel { get; private set; } = null!;
@@ -73,6 +75,7 @@ namespace StageXYZ
             showVirtualHandControllerMenuItem.Checked += (_, _) =>
             {
                 _virtualHandControllerWindow = new VirtualHandControllerWindow(_virtualHandControllerViewModel!);
+                _hasOpenedVirtualHandControllerWindow = true;
                 _virtualHandControllerWindow.Owner = System.Windows.Application.Current.MainWindow;
                 // Closing the window directly unchecks the item so the menu and the window state
                 // stay in step; unchecking then calls Close on a window that is already closing.
@@ -94,7 +97,7 @@ namespace StageXYZ
             if (error is not null)
                 throw new Exception(error);
             
-            PanelInfo panelInfo = new(new StageXYZPanel(ViewModel, image!));
+            PanelInfo panelInfo = new(new StageXYZPanel(ViewModel, image!), PanelLocation.StageXYZTab);
             // A speed of 0 is the "Maximum" option, while 10000 and 1000 match the 10mm/s and
             // 1mm/s labels.
             MenuItemInfo speedXMaximumMenuItemInfo = GetSpeedMenuItem(
@@ -200,7 +203,10 @@ namespace StageXYZ
         {
             base.Dispose();
             // Closes any open hand controller window so it does not outlive the component.
-            _virtualHandControllerWindow?.Close();
+            if (_hasOpenedVirtualHandControllerWindow)
+                CloseVirtualHandControllerWindow();
+
+            void CloseVirtualHandControllerWindow() => _virtualHandControllerWindow?.Close();
         }
     }
 }

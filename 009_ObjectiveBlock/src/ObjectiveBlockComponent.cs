@@ -8,10 +8,11 @@ using MicroscopeCommon.UI.Core;
 using MicroscopeCommon.Utilities;
 using ObjectiveBlock.Models.Commands;
 using ObjectiveBlock.Models.Settings;
+using ObjectiveBlock.Services.BlockExchangeService;
 using ObjectiveBlock.UI;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Settings.UserSettings;
-using StageXYZComponent;
+using StageXYZ;
 using System.Collections.Immutable;
 using System.IO;
 using System.Text.Json;
@@ -256,18 +257,18 @@ namespace ObjectiveBlock
                 return error;
 
             // Loaded first because DefaultObjective is read below.
-            if ((error = services.SettingsManager.LoadApplicationSettings(ref _applicationSettings)) is not null)
+            if ((error = services.SettingsManager.LoadApplicationSettings(out _applicationSettings)) is not null)
                 return $"Application settings are invalid: {error}";
 
-            if ((error = services.SettingsManager.LoadComponentSettings(name, ref _settings)) is not null)
+            if ((error = services.SettingsManager.LoadComponentSettings(name, out _settings)) is not null)
                 return $"Settings are invalid: {error}";
             // Must succeed before IsMultiImmersion is used below, since that property dereferences
             // _objectiveSettings without a check.
-            if ((error = services.SettingsManager.LoadObjectiveSettings(name, ref _objectiveSettings, false)) is not null)
+            if ((error = services.SettingsManager.LoadObjectiveSettings(name, out _objectiveSettings, false)) is not null)
                 return $"Objective settings are invalid: {error}";
             // Fills the pending list in place. The active list is the same object at this point,
             // so it is filled too.
-            if ((error = services.SettingsManager.LoadUserSettingsList(name, ImmersionMediumSettingsName, _pendingImmersionMediumSettings, needUiThread: false)) is not null)
+            if ((error = services.SettingsManager.LoadUserSettingsList(name, ImmersionMediumSettingsName, _pendingImmersionMediumSettings, isObjective: true)) is not null)
                 return $"Immersion medium settings are invalid: {error}";
 
 
@@ -295,13 +296,30 @@ namespace ObjectiveBlock
         }
 
         /// <summary>
+        /// Finds the stage the block exchange moves and builds the view model.
+        /// Returns an error message when the stage is not found.
+        /// </summary>
+        public override string? LoadDependencies(IImmutableList<IComponent> components)
+        {
+            string? error;
+            if ((error = base.LoadDependencies(components)) is not null)
+                return error;
+
+            if (components.FirstOrDefault(c => c.Name == _settings!.StageXYZName) is not StageXYZComponent stageXYZ)
+                return $"Could not find stage component '{_settings!.StageXYZName}' for objective block '{Name}'.";
+
+            _viewModel = new ObjectiveBlockViewModel(this, new BlockExchangeService(stageXYZ.Device, _availableObjectiveSettings, _applicationSettings!, Services), Services);
+            return null;
+        }
+
+        /// <summary>
         /// Start the additional services in this component.
         /// Returns an error message when an error occurred.
         /// </summary>
         public override string? Start()
         {
-            // _viewModel is set outside this file, so Start and GetUI fail if they are called
-            // before it exists.
+            // _viewModel is set by LoadDependencies, so Start and GetUI fail if they are called
+            // before it.
             if (_viewModel is null)
                 throw new InvalidOperationException("Component dependencies not loaded");
 
@@ -334,7 +352,7 @@ namespace ObjectiveBlock
 
             // Create the Objective Block GUI
             // Add Panels (Order is important; they are defined in Enum PanelLocation)
-            PanelInfo objectiveBlockPanelInfo = new(new ObjectiveBlockPanel(_viewModel, objectiveImageFile), MicroscopeCommon.UI.ComponentUIBundle.PanelLocation.LowerUpperRight);
+            PanelInfo objectiveBlockPanelInfo = new(new ObjectiveBlockPanel(_viewModel, objectiveImageFile), MicroscopeCommon.UI.ComponentUIBundle.PanelLocation.ObjectiveBlockTab);
 
             // Panel order follows the PanelLocation enum.
             return ui.AddPanels([objectiveBlockPanelInfo]);
@@ -421,7 +439,7 @@ namespace ObjectiveBlock
             {
                 string? error;
                 // Saves the active list, so pending edits made during a job are left out.
-                if ((error = Services.SettingsManager.SaveSettings(directory, Name, ImmersionMediumSettingsName, _activeImmersionMediumSettings, false)) is not null)
+                if ((error = Services.SettingsManager.SaveSettings(directory, Name, ImmersionMediumSettingsName, _activeImmersionMediumSettings, true)) is not null)
                     return error;
             }
 

@@ -15,6 +15,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using MicroscopeCommon.Models.Commands;
+using ICommand = MicroscopeCommon.Models.Commands.ICommand;
 using SoftwareCommon.Models.Settings.UserSettings;
 
 
@@ -180,7 +181,7 @@ public class PhotomanipulationComponent : BaseComponent, ICommandExecutorOwner, 
         if (err != null)
             return err;
 
-        err = services.SettingsManager.LoadComponentSettings(name, ref _settings);
+        err = services.SettingsManager.LoadComponentSettings(name, out _settings);
         if (err != null)
             return $"Settings are not valid. {err}";
 
@@ -249,7 +250,7 @@ public class PhotomanipulationComponent : BaseComponent, ICommandExecutorOwner, 
         if (err != null)
             throw new Exception(err);
         
-        var panel = new PanelInfo(new PhotomanipulationPanel(_viewModel, image), PanelLocation.Bottom);
+        var panel = new PanelInfo(new PhotomanipulationPanel(_viewModel, image), PanelLocation.PhotomanipulationTab);
 
         var itemsBuilder = ImmutableArray.CreateBuilder<MenuItemInfo>();
 

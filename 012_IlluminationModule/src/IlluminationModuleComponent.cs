@@ -244,8 +244,8 @@ namespace IlluminationModule
             // throws.
             return location switch
             {
-                IlluminationModulePanelLocation.Illumination1 => PanelLocation.Left,
-                IlluminationModulePanelLocation.Illumination2 => PanelLocation.Right,
+                IlluminationModulePanelLocation.Illumination1 => PanelLocation.IlluminationModuleTabLeft,
+                IlluminationModulePanelLocation.Illumination2 => PanelLocation.IlluminationModuleTabRight,
                 _ => throw new Exception($"Unexpected enum value {location}"),
             };
         }

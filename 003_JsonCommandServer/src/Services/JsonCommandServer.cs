@@ -102,7 +102,7 @@ public class JsonCommandServer : IDisposable
 
             var value = BitConverter.GetBytes(1);
             const int SIO_LOOPBACK_FAST_PATH = unchecked((int)0x98000010);
-            serverSocket.IOControl(SIO_LOOPBACK_FAST_PATH, value, null);
+            if (OperatingSystem.IsWindows()) serverSocket.IOControl(SIO_LOOPBACK_FAST_PATH, value, null);
 
             serverSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.IpTimeToLive, optionValue: true);
 

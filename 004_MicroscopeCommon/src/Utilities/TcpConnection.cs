@@ -68,7 +68,7 @@ namespace MicroscopeCommon.Utilities
             // back to merge with later data.
             this.socket.NoDelay = true;
             byte[] inArray = BitConverter.GetBytes(1);
-            this.socket.IOControl(-1744830448, inArray, null);
+            if (OperatingSystem.IsWindows()) this.socket.IOControl(-1744830448, inArray, null);
             // The value is in milliseconds. A send that blocks longer than this throws
             // SocketException, which Send turns into false.
             this.socket.SendTimeout = 500;

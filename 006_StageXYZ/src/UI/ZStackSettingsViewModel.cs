@@ -18,7 +18,6 @@ using SoftwareCommon.Utilities;
 
 using StageXYZ.Models.Settings;
 using StageXYZ.Services.Devices;
-using StageXYZ.Services.Devices.Positions;
 
 namespace StageXYZ.UI {
     /// <summary>

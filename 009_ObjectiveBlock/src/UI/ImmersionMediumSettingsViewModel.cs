@@ -28,11 +28,11 @@ namespace ObjectiveBlock.UI
 
         public ImmersionMediumSettingsViewModel(ImmersionMediumUserSettings model, AppServices services, ViewOptions availableViews) : base(model, services)
         {
-            // Only ACtlSNA views have two shading slots. Any other option shows one slot, labelled
+            // Only View1And2 has two shading slots. Any other option shows one slot, labelled
             // "Model:".
-            this.FirstViewLabel = availableViews == ViewOptions.ACtlSNA ? "View 1:" : "Model:";
-            this.SecondViewLabel = availableViews == ViewOptions.ACtlSNA ? "View 2:" : "";
-            this.Has2Views = availableViews == ViewOptions.ACtlSNA;
+            this.FirstViewLabel = availableViews == ViewOptions.View1And2 ? "View 1:" : "Model:";
+            this.SecondViewLabel = availableViews == ViewOptions.View1And2 ? "View 2:" : "";
+            this.Has2Views = availableViews == ViewOptions.View1And2;
 
             // Registers the refractive index check with SaveCommand, so an invalid entry should
             // block saving.

@@ -116,7 +116,7 @@ public class ObjectiveBlockViewModel : BaseViewModel
         }
     }
 
-    public string AvailableViews => _objectiveBlock.AvailableViews.ViewOptionsToLabel();
+    public string AvailableViews => ViewOptionsExtensions.ViewOptionsToLabel(_objectiveBlock.AvailableViews);
 
     public ViewModelCommand SetMediumCommand { get; }
     

@@ -8,7 +8,6 @@ using IlluminationModule.Services.Devices;
 using IlluminationModule.Services.SettingsConverters;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.SettingsConverter;
-using MicroscopeCommon.UI.Common;
 using MicroscopeCommon.UI.Core;
 using ObjectiveBlock;
 using SoftwareCommon.Models.Settings.UserSettings;
@@ -78,6 +77,7 @@ namespace IlluminationModule.UI
 
             _currentTranslationZUser = 0.0;
 
+            SetCommand = new ViewModelCommand(Set);
             UpdateObjectiveOffsetsCommand = new ViewModelCommand(UpdateObjectiveOffsets);
             SaveFactoryOffsetsCommand = new ViewModelCommand(SaveFactoryOffsets);
             RestoreFactoryOffsetsCommand = new ViewModelCommand(RestoreFactoryOffsets);
@@ -154,6 +154,7 @@ namespace IlluminationModule.UI
             }
         }
 
+        public ViewModelCommand SetCommand { get; }
         public ViewModelCommand UpdateObjectiveOffsetsCommand { get;}
         public ViewModelCommand SaveFactoryOffsetsCommand { get;}
         public ViewModelCommand RestoreFactoryOffsetsCommand { get; }
@@ -175,6 +176,22 @@ namespace IlluminationModule.UI
             }
 
             Services.PromptService.ShowInfo("Base offsets saved.");
+        }
+
+        /// <summary>
+        /// Applies the selected illumination preset, with the selected position alignment if any.
+        /// </summary>
+        private void Set()
+        {
+            if (IlluminationSettingsListBox.SelectedItem == null)
+            {
+                Services.PromptService.ShowError("Set: Illumination settings have to be selected.");
+                return;
+            }
+            if (_illuminationModuleDevice.BeginSet(IlluminationSettingsListBox.SelectedItem.Name, PositionAlignmentSettingsListBox.SelectedItem?.Name) is { } res && res.Error != null)
+            {
+                Services.PromptService.ShowError("Set: " + res.Error);
+            }
         }
 
         private void UpdateObjectiveOffsets()

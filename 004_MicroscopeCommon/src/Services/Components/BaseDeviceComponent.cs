@@ -18,7 +18,7 @@ namespace MicroscopeCommon.Services.Components
     /// <summary>
     /// Owns a device of type D, created in Initialize, started in Start and disposed in Dispose.
     /// </summary>
-    public abstract class BaseDeviceComponent<D, VM> : BaseComponent, IDeviceComponent where D : IDevice where VM : DeviceViewModel
+    public abstract class BaseDeviceComponent<D, VM> : BaseComponent, IDeviceComponent, ICommandExecutorOwner, IUserSettingsOwner where D : IDevice where VM : DeviceViewModel
     {
         // Internal constants
         private const string ConnectMenuHeader = "Connect";

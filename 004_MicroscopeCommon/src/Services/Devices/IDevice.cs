@@ -19,7 +19,7 @@ public enum DeviceStatus
 /// <summary>
 /// A device runs commands and owns user settings, besides reporting its status.
 /// </summary>
-public interface IDevice : IAdvancedModifiable, ICommandExecutor, IUserSettingsOwner
+public interface IDevice : IAdvancedModifiable, ICommandExecutor, IUserSettingsOwner, IDisposable
 {
   DeviceStatus DeviceStatus { get; }
 

@@ -278,7 +278,7 @@ namespace MicroscopeCommon.Services.SettingsManager
 
             string file = Path.Combine(this.MicroscopeDirectory, name + FileMicroscopeSettingsManager.ComponentSettingsSuffix);
 
-            string? error = Json.TryGetProperty<string>(file, nameof(ComponentSettings.ComponentType), out type);
+            string? error = Json.TryGetProperty<string>(file, nameof(IComponentSettings.ComponentType), out type);
 
             if (error != null)
             {
@@ -286,7 +286,7 @@ namespace MicroscopeCommon.Services.SettingsManager
             }
 
 
-            error = Json.TryGetProperty<string>(file, nameof(ComponentSettings.ComponentLabel), out label);
+            error = Json.TryGetProperty<string>(file, nameof(IComponentSettings.ComponentLabel), out label);
 
             if(error != null)
             {
@@ -400,7 +400,7 @@ namespace MicroscopeCommon.Services.SettingsManager
 
             string file = Path.Combine(this.DriverDirectory, name + FileMicroscopeSettingsManager.DriverSettingsSuffix);
 
-            return Json.TryGetProperty<string>(file, nameof(DriverSettings.DriverType), out type);
+            return Json.TryGetProperty<string>(file, nameof(IDriverSettings.DriverType), out type);
         }
         
 

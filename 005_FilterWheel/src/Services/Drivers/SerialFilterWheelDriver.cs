@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Ports;
 using System.Text;
 using FilterWheel.Services.Drivers.Models;

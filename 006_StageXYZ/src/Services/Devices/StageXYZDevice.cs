@@ -737,6 +737,13 @@ namespace StageXYZ.Services.Devices
             if (error != null)
                 return error;
 
+            // The objective's limits are sent after each connect, since drivers may drop them on disconnect.
+            error = Driver.SetLimitX(_deviceObjectiveSettings!.PositionXLimit[0], _deviceObjectiveSettings.PositionXLimit[1])
+                    ?? Driver.SetLimitY(_deviceObjectiveSettings.PositionYLimit[0], _deviceObjectiveSettings.PositionYLimit[1])
+                    ?? Driver.SetLimitZ(_deviceObjectiveSettings.PositionZLimit[0], _deviceObjectiveSettings.PositionZLimit[1]);
+            if (error != null)
+                return error;
+
             error = Update();
             if (error != null)
                 return error;
@@ -784,13 +791,12 @@ namespace StageXYZ.Services.Devices
                 if (error != null)
                     return new DeviceTaskResult(error);
 
-                // Despite the Begin prefix, this call uses InvokeTask and not BeginInvokeTask.
-                return InvokeTask(() => MoveTask(position, zStack, planeCont), "MoveTop");
+                return BeginInvokeTask(() => MoveTask(position, zStack, planeCont), "MoveTop");
             }
             else
             {
                 //Stack direction is to top: send plane=1
-                return InvokeTask(() => MoveTask(position, zStack, 1), "MoveTop");
+                return BeginInvokeTask(() => MoveTask(position, zStack, 1), "MoveTop");
             }                
         }
         
@@ -803,7 +809,7 @@ namespace StageXYZ.Services.Devices
 
             if (ZStackDirection == 1)
             {
-                return InvokeTask(() => MoveTask(position, zStack, 1), "MoveBottom");
+                return BeginInvokeTask(() => MoveTask(position, zStack, 1), "MoveBottom");
             }
             else
             {
@@ -811,7 +817,7 @@ namespace StageXYZ.Services.Devices
                 if (error != null)
                     return new DeviceTaskResult(error);
 
-                return InvokeTask(() => MoveTask(position, zStack, planeCont), "MoveBottom");
+                return BeginInvokeTask(() => MoveTask(position, zStack, planeCont), "MoveBottom");
             }
         }
 

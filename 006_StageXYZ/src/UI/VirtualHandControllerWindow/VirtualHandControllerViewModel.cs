@@ -9,7 +9,6 @@ using SoftwareCommon.Models.Math;
 using SoftwareCommon.UI.Core;
 
 using StageXYZ.Services.Devices;
-using StageXYZ.Services.Devices.Positions;
 
 namespace StageXYZ.UI.VirtualHandControllerWindow {
     /// <summary>

@@ -20,7 +20,7 @@ namespace ObjectiveBlock.Models.Commands
             ObjectiveBlock = string.Empty;
             Objective = string.Empty;
             IsMultiImmersion = false;
-            Views = ViewOptions.SingleView;
+            Views = ViewOptions.View1;
             IlluminationMagnification = 0.0;
             DetectionMagnification = 0.0;
             DetectionNumericalAperture = 0.0;

@@ -9,8 +9,8 @@ namespace ObjectiveBlock.Models.Commands
     {
         public override IResponse Apply(ObjectiveBlockComponent source, CancellationToken ct)
         {
-            // Any value other than DoubleView counts as one view.
-            var numberOfViews = source.AvailableViews == MicroscopeCommon.Models.ViewOptions.DoubleView ? 2 : 1;
+            // Any value other than View1And2 counts as one view.
+            var numberOfViews = source.AvailableViews == MicroscopeCommon.Models.ViewOptions.View1And2 ? 2 : 1;
 
             // Exactly one factor per view; a mismatch returns an error before the component is
             // touched.

@@ -50,7 +50,7 @@ namespace Photomanipulation.Services.SettingsConverters
                     {
                         ["Name"] = "Rectangle 10x10um",
                         ["Type"] = "Rectangle",
-                        ["Exposure"] = 200,
+                        ["ExposureTime"] = 200,
                         ["Width"] = 10,
                         ["Height"] = 10,
                         ["StepSize"] = 1,
@@ -65,7 +65,7 @@ namespace Photomanipulation.Services.SettingsConverters
                     {
                         ["Name"] = "Ellipse 10x10um",
                         ["Type"] = "Ellipse",
-                        ["Exposure"] = 200,
+                        ["ExposureTime"] = 200,
                         ["Width"] = 10,
                         ["Height"] = 10,
                         ["StepSize"] = 1,

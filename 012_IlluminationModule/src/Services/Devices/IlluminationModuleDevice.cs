@@ -343,7 +343,7 @@ public class IlluminationModuleDevice : BaseDevice<IIlluminationModuleDriver>, I
             return $"Settings are not valid: {msg}";
         }
         msg = services.SettingsManager.LoadUserSettings(name, DeviceUserSettingsName, 
-          ref _pendingDeviceUserSettings);
+          out _pendingDeviceUserSettings);
         if (msg != null)
         {
             return $"User settings are not valid. {msg}";

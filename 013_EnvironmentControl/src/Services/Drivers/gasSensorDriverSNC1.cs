@@ -55,7 +55,7 @@ namespace EnvironmentControl.Services.Drivers
         #region Public Properties
 
         /// <summary>
-        /// CO2 concentration, scaled between 0.0-1.0 instead of 0-100%.
+        /// CO2 concentration in % (the raw reading divided by the factor).
         /// </summary>
         public double? ConcentrationCO2 { get { lock (updatingDataLock) { return concentrationCO2; } } }
 
@@ -72,7 +72,7 @@ namespace EnvironmentControl.Services.Drivers
             // If disconnected, cancel calibration
             if (ConcentrationCO2 == null) { return "Sensor not connected, calibration cannot be executed."; }
             // If reading more than 1%, cancel calibration
-            if (ConcentrationCO2 != null && ConcentrationCO2 > 2) { return "Sensor reading more than 1%, calibration cancelled."; }
+            if (ConcentrationCO2 != null && ConcentrationCO2 > 1) { return "Sensor reading more than 1%, calibration cancelled."; }
             // Send calibration command
             if (!Send("G")) { return "Error while communicating with sensor, calibration failed."; }
 

@@ -53,7 +53,7 @@ namespace EnvironmentControl.Services.Drivers
         #region Public Properties
 
         /// <summary>
-        /// O2 concentration, scaled between 0.0-1.0 instead of 0-100%.
+        /// O2 concentration in % (the raw reading divided by the factor).
         /// </summary>
         public double? ConcentrationO2 { get { lock (updatingDataLock) { return concentrationO2; } } }
 

@@ -27,7 +27,7 @@ public class GasPlotModel : PlotModel
         {
             Position = AxisPosition.Left,
             Key = "O2",
-            Minimum = -0.652,
+            Minimum = -0.625,
             Maximum = 25.625,
             MajorStep = 5,
             MinorStep = 1

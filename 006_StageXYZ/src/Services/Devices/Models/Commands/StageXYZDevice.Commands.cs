@@ -17,7 +17,7 @@ namespace StageXYZ.Services.Devices.Models.Commands
         public override IResponse Apply(StageXYZDevice source, CancellationToken ct)
         {
             source.ForgetCurrentPosition();
-            return new BaseResponse(null);
+            return new BaseResponse();
         }
     }
 
@@ -334,10 +334,12 @@ namespace StageXYZ.Services.Devices.Models.Commands
                 // SkipPosition has no validation; any given value is stored.
                 if (SkipPosition.HasValue)
                     position.SkipPosition = SkipPosition.Value;
+                if (NewName != null)
+                    position.Name = NewName;
             }
 
             // A null error signals success.
-            return new BaseResponse(null);
+            return new BaseResponse();
         }
     }
 }

@@ -229,10 +229,9 @@ public class SmarActMCS2 : ISmarActMCS
     public string? SetSpeed(int speed, int axis)
     {
         _speed[axis] = speed;
-        // Speed is scaled by 1000 in int arithmetic, so values above about 2.1 million overflow
-        // before reaching the controller. The stored speed is updated even when the controller
-        // rejects it.
-        if (SmarActCTL.SetProperty_i64(_dHandle, (byte)axis, SmarActCTL.PKEY_MOVE_VELOCITY, speed * 1_000) != SmarActCTL.ERROR_NONE)
+        // Speed is scaled by 1000 in long arithmetic, so large speeds do not overflow. The stored
+        // speed is updated even when the controller rejects it.
+        if (SmarActCTL.SetProperty_i64(_dHandle, (byte)axis, SmarActCTL.PKEY_MOVE_VELOCITY, speed * 1_000L) != SmarActCTL.ERROR_NONE)
         {
             return $"Error while setting stage speed for axis {axis}.";
         }

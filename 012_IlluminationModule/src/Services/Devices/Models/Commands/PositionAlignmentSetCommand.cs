@@ -47,6 +47,6 @@ internal class PositionAlignmentSetCommand : BaseCommand<IlluminationModuleDevic
             }
         }
 
-        return new BaseResponse(null);
+        return new BaseResponse();
     }
 }

@@ -1,0 +1,5 @@
+namespace SoftwareCommon.Models.Settings;
+
+public interface IUserSettings : ISettings
+{
+}

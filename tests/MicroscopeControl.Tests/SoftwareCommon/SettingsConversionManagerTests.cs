@@ -7,7 +7,7 @@ namespace MicroscopeControl.Tests;
 
 public class SettingsConversionManagerTests : IDisposable
 {
-    private readonly string _directory = Directory.CreateTempSub_directory("mctests-conversion-").FullName;
+    private readonly string _directory = Directory.CreateTempSubdirectory("mctests-conversion-").FullName;
 
     private readonly List<string> _ran = [];
 

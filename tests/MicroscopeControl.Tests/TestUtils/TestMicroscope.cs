@@ -70,11 +70,17 @@ public sealed class TestMicroscope : IDisposable
 
     public void Dispose()
     {
-        Services.TaskOrchestrator.Dispose();
-        Services.MemoryManager.Dispose();
-        foreach (var component in Components)
+        // As App.OnExit: each disposal apart, an error only logged.
+        foreach (IDisposable disposable in new IDisposable[] { Services.TaskOrchestrator, Services.MemoryManager }.Concat(Components))
         {
-            component.Dispose();
+            try
+            {
+                disposable.Dispose();
+            }
+            catch (Exception error)
+            {
+                Services.LogManager.Error("Error while disposing " + disposable + ".", error);
+            }
         }
 
         _appMutex.Dispose();

@@ -13,9 +13,9 @@ namespace TimeLapseController;
 /// </summary>
 public class TimeLapseControllerComponent : BaseComponent
 {
-    public TimeLapseController TimeLapseController { get; private set; }
+    public TimeLapseController TimeLapseController { get; private set; } = null!;
 
-    private TimeLapseControllerComponentSettings _settings;
+    private TimeLapseControllerComponentSettings _settings = null!;
 
     public override string? Initialize(string name, string label, MicroscopeAppServices services)
     {

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using JsonCommandServer;
+using SoftwareCommon.Models.Math;
 using StageXYZ;
 using StageXYZ.Utilities;
 
@@ -78,6 +79,25 @@ public class StageXYZTests
         var refused = client.Send("STAGE", "SetZStack", new { Name = "Fine", NewName = "Coarse", Step = 150.0 });
         Assert.Equal("Step value '150' must be between 0 and 100.", (string?)refused["ErrorMessage"]);
         Assert.Equal(0.5, client.Send("STAGE", "GetZStack", new { Name = "Fine" })["Step"]!.GetValue<double>());
+    }
+
+    [Fact]
+    public void MarkedZRangeSetsPlanesFromPosition()
+    {
+        using var microscope = TestMicroscope.Start(typeof(StageXYZComponent));
+        var stage = microscope.Get<StageXYZComponent>();
+        var editor = stage.ViewModel.PositionSettingsListBox.Items.Single().RangeZEditor;
+        foreach (var z in new[] { 30.0, -10.0 })
+        {
+            Assert.Null(stage.Device.MoveTo(new Vector3D(5, 5, z)).Error);
+            stage.ViewModel.Update();
+            editor.MarkRangeZCommand.Execute(null);
+        }
+
+        Assert.Equal(40.0, stage.Device.PositionSettings.GetItem("P1")!.RangeZ);
+        stage.Device.ZStackSettings.GetItem("Z1")!.PlanesFromPosition = true;
+        Assert.Null(stage.Device.GetPositionPlaneCount("P1", "Z1", out int planes));
+        Assert.Equal(40, planes);
     }
 
     [Fact]

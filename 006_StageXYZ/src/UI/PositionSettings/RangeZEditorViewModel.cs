@@ -302,10 +302,13 @@ public class RangeZEditorViewModel : BaseEditionViewModel<PositionUserSettings>
         try
         {
             RangeZMarkersEdit.Clear();
+            // The inverse of SaveToModel, so relative to the edited centre, which holds the model's
+            // centre unless it has unsaved edits (marking saves the range before the centre).
             if (Model.RangeZ is { } rangeZ && Model.MinRangeZMarker is { } min && Model.MaxRangeZMarker is { } max)
             {
-                RangeZMarkersEdit.Add(new RangeMarkerViewModel(Model.PositionX + min[0], Model.PositionY + min[1], Model.PositionZ - rangeZ / 2));
-                RangeZMarkersEdit.Add(new RangeMarkerViewModel(Model.PositionX + max[0], Model.PositionY + max[1], Model.PositionZ + rangeZ / 2));
+                var (x, y, z) = (CenterXYZEditor.PositionXEdit, CenterXYZEditor.PositionYEdit, CenterXYZEditor.PositionZEdit);
+                RangeZMarkersEdit.Add(new RangeMarkerViewModel(x + min[0], y + min[1], z - rangeZ / 2));
+                RangeZMarkersEdit.Add(new RangeMarkerViewModel(x + max[0], y + max[1], z + rangeZ / 2));
             }
 
             base.LoadModelToEdition();

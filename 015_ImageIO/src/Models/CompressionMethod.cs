@@ -1,0 +1,8 @@
+namespace ImageIO.Models;
+
+public enum CompressionMethod
+{
+    None,
+    Lzw,
+    Jetraw
+}

@@ -43,7 +43,7 @@ public class AcquisitionControllerComponent : BaseDeviceComponent<AcquisitionCon
         if (result != null) return result;
 
         // Load settings
-        result = services.SettingsManager.LoadComponentSettings(name, ref _settings);
+        result = services.SettingsManager.LoadComponentSettings(name, out _settings);
         // Settings must load before the view model is made, because LoadDependencies reads the
         // dependency names from them.
         if (result != null) return "Settings are not valid. " + result;
@@ -91,7 +91,7 @@ public class AcquisitionControllerComponent : BaseDeviceComponent<AcquisitionCon
         if (result != null) throw new Exception(result);
         
         // Create panel info
-        var panelInfo = new PanelInfo(new AcquisitionControllerPanel(DeviceViewModel, image),PanelLocation.Left); 
+        var panelInfo = new PanelInfo(new AcquisitionControllerPanel(DeviceViewModel, image),PanelLocation.AcquisitionControllerTab); 
 
         // Create menu items
         if (Services.PermissionManager.IsService)

@@ -1,6 +1,5 @@
 using AcquisitionController.Services.Devices;
 using AcquisitionController.UI;
-using MicroscopeCommon.UI.Localization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;

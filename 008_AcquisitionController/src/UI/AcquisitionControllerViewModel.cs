@@ -5,7 +5,6 @@ using IlluminationModule;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.SettingsConverter;
 using MicroscopeCommon.UI.Core;
-using MicroscopeCommon.UI.UserSettings.ListBox;
 using SoftwareCommon.Colections;
 using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.UI.UserSettings.ListBox;

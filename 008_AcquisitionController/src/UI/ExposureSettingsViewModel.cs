@@ -1,6 +1,5 @@
 using AcquisitionController.Models.Settings;
 using MicroscopeCommon.UI.Core;
-using MicroscopeCommon.UI.Localization;
 using SoftwareCommon.Services;
 using SoftwareCommon.UI.UserSettings;
 using System;

@@ -1,4 +1,3 @@
-using MicroscopeCommon.UI.Localization;
 using SoftwareCommon.UI.Core;
 
 namespace AcquisitionController.UI;

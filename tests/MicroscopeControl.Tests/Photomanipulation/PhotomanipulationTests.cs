@@ -1,5 +1,9 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using JsonCommandServer;
 using Photomanipulation;
+using Photomanipulation.Models.Settings;
+using Photomanipulation.Services.SettingsConverters;
 using StageXYZ;
 
 namespace MicroscopeControl.Tests;
@@ -7,7 +11,7 @@ namespace MicroscopeControl.Tests;
 [Collection(JsonServerCollection.Name)]
 public class PhotomanipulationTests
 {
-    private static void AssertSuccess(System.Text.Json.Nodes.JsonNode response) =>
+    private static void AssertSuccess(JsonNode response) =>
         Assert.True(response["Success"]!.GetValue<bool>(), (string?)response["ErrorMessage"]);
 
     [Fact]
@@ -45,6 +49,16 @@ public class PhotomanipulationTests
         using var microscope = TestMicroscope.Start(typeof(PhotomanipulationComponent), typeof(StageXYZComponent), typeof(JsonCommandServerComponent));
         using var client = JsonTestClient.Connect();
 
-        Assert.Equal(error, (string?)client.Send("PHMAN", command, System.Text.Json.Nodes.JsonNode.Parse(arguments))["ErrorMessage"]);
+        Assert.Equal(error, (string?)client.Send("PHMAN", command, JsonNode.Parse(arguments))["ErrorMessage"]);
+    }
+
+    [Fact]
+    public void ConverterAddsDefaultRegionsWithTheirExposure()
+    {
+        Assert.Null(new RegionSettingsConverterV3_1_0().Convert("{\"Items\":[],\"Version\":\"3.0.0\"}", out var converted, null));
+
+        var regions = JsonNode.Parse(converted!)!["Items"]!.AsArray().Select(item => item.Deserialize<RegionUserSettings>()!);
+        Assert.Equal(["Rectangle 10x10um", "Ellipse 10x10um"], regions.Select(r => r.Name));
+        Assert.All(regions, r => Assert.Equal(200, r.ExposureTime));
     }
 }

@@ -1,4 +1,5 @@
 using IlluminationModule;
+using ObjectiveBlock;
 using StageXYZ;
 
 namespace MicroscopeControl.Tests;
@@ -12,7 +13,7 @@ public class SynchronizedUserSettingsListTests
     [Fact]
     public void PositionAlignmentsFollowStagePositions()
     {
-        using var microscope = TestMicroscope.Start(typeof(IlluminationModuleComponent), typeof(StageXYZComponent));
+        using var microscope = TestMicroscope.Start(typeof(IlluminationModuleComponent), typeof(StageXYZComponent), typeof(ObjectiveBlockComponent));
         var stage = microscope.Get<StageXYZComponent>().Device;
         var alignments = microscope.Get<IlluminationModuleComponent>().Device.PositionAlignmentSettings;
         alignments.GetItem("P1")!.TranslationZ = 3.0;

@@ -284,7 +284,7 @@ public class CameraDevice : BaseDevice<ICameraDriver>
         ObjectiveOffsetX = ObjectiveSettings.OffsetX;
         ObjectiveOffsetY = ObjectiveSettings.OffsetY;
 
-        error = services.SettingsManager.LoadUserSettings(name, DeviceUserSettingsName, ref _pendingDeviceUserSettings, false);
+        error = services.SettingsManager.LoadUserSettings(name, DeviceUserSettingsName, out _pendingDeviceUserSettings, false);
         if (error is not null)
         {
             return "User settings are not valid. " + error;
@@ -557,7 +557,7 @@ public class CameraDevice : BaseDevice<ICameraDriver>
         if (parameters.View1) views++;
         if (parameters.View2) views++;
 
-        ViewOptions viewOptions = parameters.View1 && parameters.View2 ? ViewOptions.Both 
+        ViewOptions viewOptions = parameters.View1 && parameters.View2 ? ViewOptions.View1And2 
             : parameters.View1 ? ViewOptions.View1 : ViewOptions.View2;
 
         int zStackDirection = 1;

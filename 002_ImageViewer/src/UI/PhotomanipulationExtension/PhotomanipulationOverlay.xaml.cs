@@ -124,7 +124,7 @@ namespace ImageViewer.UI.PhotomanipulationExtension
                     PathData = Geometry.Parse($"M -10 -10 l 20 0 l 0 20 l -20 0 Z");
                     break;
 
-                case RegionType.Axis:
+                case RegionType.Line:
                     var axisGeometry = new GeometryGroup();
                     axisGeometry.Children.Add(new LineGeometry(new Point(-width, 0), new Point(width, 0)));
                     axisGeometry.Children.Add(arrowLeft);

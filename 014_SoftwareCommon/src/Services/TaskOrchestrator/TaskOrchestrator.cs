@@ -3,7 +3,7 @@ using SoftwareCommon.Models.Tasks;
 namespace SoftwareCommon.Services.TaskOrchestrator;
 
 /// <summary>
-/// Runs pending tasks on worker threads, higher priority first and in order of arrival within a
+/// Runs pending tasks on the thread pool, higher priority first and in order of arrival within a
 /// priority. A task is known by its Id from AddPendingTask until ReleaseTask.
 /// </summary>
 public class TaskOrchestrator : IDisposable
@@ -12,15 +12,10 @@ public class TaskOrchestrator : IDisposable
     private readonly PriorityQueue<Entry, (int Priority, long Order)> _pending = new();
     private readonly Dictionary<Guid, Entry> _tasks = [];
     private long _order;
-    private bool _isDisposed;
 
     public TaskOrchestrator(MemoryManager.MemoryManager memoryManager)
     {
         MemoryManager = memoryManager;
-        for (int i = 0; i < Environment.ProcessorCount; i++)
-        {
-            new Thread(Work) { IsBackground = true, Name = $"Task orchestrator {i}" }.Start();
-        }
     }
 
     public MemoryManager.MemoryManager MemoryManager { get; }
@@ -32,8 +27,10 @@ public class TaskOrchestrator : IDisposable
             var entry = new Entry(task);
             _tasks[task.Id] = entry;
             _pending.Enqueue(entry, (-(int)priority, _order++));
-            Monitor.Pulse(_lock);
         }
+
+        // Each work item runs whichever pending task comes first when it starts.
+        ThreadPool.QueueUserWorkItem(_ => RunNext());
     }
 
     /// <summary>
@@ -78,29 +75,20 @@ public class TaskOrchestrator : IDisposable
     {
         lock (_lock)
         {
-            _isDisposed = true;
             foreach (var entry in _tasks.Values) entry.Cancellation.Cancel();
             _tasks.Clear();
-            Monitor.PulseAll(_lock);
         }
     }
 
-    private void Work()
+    private void RunNext()
     {
-        while (true)
+        Entry? entry;
+        lock (_lock)
         {
-            Entry? entry;
-            lock (_lock)
-            {
-                while (!_pending.TryDequeue(out entry, out _))
-                {
-                    if (_isDisposed) return;
-                    Monitor.Wait(_lock);
-                }
-            }
-
-            entry.Run();
+            if (!_pending.TryDequeue(out entry, out _)) return;
         }
+
+        entry.Run();
     }
 
     private class Entry(ITask task)

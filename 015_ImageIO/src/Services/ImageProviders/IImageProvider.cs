@@ -4,7 +4,9 @@ using SoftwareCommon.Models.Tasks;
 namespace ImageIO.Services.ImageProviders;
 
 /// <summary>
-/// Serves the images of a dataset to the viewer and to the image commands.
+/// Serves the images of a dataset to the viewer and to the image commands. A position naming no
+/// settings profile and no position (the viewer's default) addresses the stack the provider holds
+/// now.
 /// </summary>
 public interface IImageProvider
 {

@@ -95,7 +95,7 @@ public class HamamatsuCameraDriver : ICameraDriver
     public string? Initialize(string name, MicroscopeAppServices services)
     {
         // Every member that reads _settings assumes this load has succeeded.
-        string? error = services.SettingsManager.LoadDriverSettings(name, ref _settings);
+        string? error = services.SettingsManager.LoadDriverSettings(name, out _settings);
         if (error != null)
             return "Configuration file of camera driver is not valid. " + error;
 
@@ -877,7 +877,7 @@ public class HamamatsuCameraDriver : ICameraDriver
         if (_view1Camera1Model == null && _view2Camera1Model == null)
             return null; // We did not connect the camera yet, so it's not initialized
 
-        if (_view1Camera1Model != null && _view2Camera1Model != null && views == ViewOptions.Both
+        if (_view1Camera1Model != null && _view2Camera1Model != null && views == ViewOptions.View1And2
             && _view1Camera1Model != _view2Camera1Model)
             return null; // The cameras are different, this is more complicated
 

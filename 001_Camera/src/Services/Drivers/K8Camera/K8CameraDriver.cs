@@ -71,7 +71,7 @@ internal class K8CameraDriver : ICameraDriver
 
         string? error;
 
-        error = services.SettingsManager.LoadDriverSettings(name, ref _settings);
+        error = services.SettingsManager.LoadDriverSettings(name, out _settings);
         if (error != null)
         {
             return "Configuration file of camera driver is not valid. " + error;

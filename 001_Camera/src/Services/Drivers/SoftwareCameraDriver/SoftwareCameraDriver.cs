@@ -5,6 +5,7 @@ using System.Threading;
 using Camera.Services.Devices;
 using ImageIO.Services.ImageProviders.ImageBuffer;
 using MicroscopeCommon.Models;
+using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Drivers;
 using MicroscopeCommon.Services.SettingsManager;
 using static Camera.Services.Devices.CameraDevice;

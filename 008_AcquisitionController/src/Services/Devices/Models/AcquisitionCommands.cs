@@ -1,5 +1,3 @@
-using AcquisitionController.Utils;
-
 namespace AcquisitionController.Services.Devices.Models;
 
 public class AcquisitionCommands : ICloneable

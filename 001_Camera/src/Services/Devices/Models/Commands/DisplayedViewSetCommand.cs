@@ -20,6 +20,6 @@ internal class DisplayedViewSetCommand : BaseCommand<CameraDevice>
         // Only View changes; the other coordinates of the displayed position are kept.
         imageDisplay.DatasetPosition = imageDisplay.DatasetPosition with { View = View };
 
-        return new BaseResponse(null);
+        return new BaseResponse();
     }
 }

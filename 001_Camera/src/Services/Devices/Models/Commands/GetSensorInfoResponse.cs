@@ -8,7 +8,7 @@ internal record GetSensorInfoResponse : BaseResponse
     /// <summary>
     /// Always a success response, and the initializer must set both sizes.
     /// </summary>
-    public GetSensorInfoResponse() : base(null)
+    public GetSensorInfoResponse() : base()
     {
     }
 

@@ -21,7 +21,7 @@ namespace Camera.Services.Devices.Models.Commands
         /// Without SetsRequiredMembers, every caller must set both offsets in an initializer or the
         /// code won't compile.
         /// </summary>
-        public OffsetGetResponse() : base(null) { }
+        public OffsetGetResponse() : base() { }
 
         public required int OffsetX { get; init; }
         public required int OffsetY { get; init; }

@@ -13,7 +13,8 @@ internal class AcquireCommand : BaseCommand<AcquisitionControllerDevice>
 
     public override IResponse Apply( AcquisitionControllerDevice source, CancellationToken ct )
     {
-        // The result of Acquire goes straight into the response.
-        return new BaseResponse( source.Acquire( IlluminationSettings, ExposureSettings ) );
+        // The result of Acquire goes straight into the response. The command names no camera, so
+        // both camera triggers fire.
+        return new BaseResponse( source.Acquire( IlluminationSettings, ExposureSettings, true, true ) );
     }
 }

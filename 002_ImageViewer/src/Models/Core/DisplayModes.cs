@@ -1,0 +1,9 @@
+namespace ImageViewer.Models.Core;
+
+/// <summary>
+/// What an image display shows.
+/// </summary>
+public enum DisplayModes
+{
+    Image
+}

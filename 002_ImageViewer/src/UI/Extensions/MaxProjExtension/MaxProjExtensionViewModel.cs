@@ -1,0 +1,22 @@
+using SoftwareCommon.UI.Core;
+
+namespace ImageViewer.UI.Extensions.MaxProjExtension
+{
+    /// <summary>
+    /// The viewer's max-projection extension. The first commit has no view for it, so it only
+    /// holds the viewer and has nothing to refresh.
+    /// </summary>
+    public class MaxProjExtensionViewModel : BaseViewModel
+    {
+        readonly Models.ImageViewer _imageViewer;
+
+        public MaxProjExtensionViewModel(Models.ImageViewer imageViewer)
+        {
+            _imageViewer = imageViewer;
+        }
+
+        public void Update()
+        {
+        }
+    }
+}

@@ -18,6 +18,7 @@ using ImageIO.Services.ImageProviders.ImageReaders;
 using ImageIO.Services.ImageProviders.ImageWriters;
 using ImageIO.Utilities;
 using MicroscopeCommon.Models;
+using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Devices;
 using ObjectiveBlock;
 using SoftwareCommon.Models.Core;
@@ -495,8 +496,14 @@ public class CameraDevice : BaseDevice<ICameraDriver>
 
         // Blocks only until AcquireTask has initialized the driver or failed its voxel check. The
         // frames themselves keep coming in on the device task after this returns, so a null error
-        // here means the acquisition started, not that it finished.
-        result.AcquireStartFinished.Wait();
+        // here means the acquisition started, not that it finished. A task the device thread
+        // skips (device not Ready) never signals: once the device is idle without the signal,
+        // its error is returned.
+        while (!result.AcquireStartFinished.Wait(100))
+        {
+            DeviceTaskResult ready = WaitReady(0);
+            if (ready.Error != "Device was not ready within the specified timeout." && !result.AcquireStartFinished.IsSet) return ready;
+        }
 
         return new DeviceTaskResult(result.Error, null);
     }
@@ -533,7 +540,7 @@ public class CameraDevice : BaseDevice<ICameraDriver>
         string? error = Driver.AcquireInitialize(camera1, camera2);
         // The result is filled in and signalled before the error check. This way AcquireStart is
         // released whether driver initialization succeeded or failed. Any early return before this
-        // point must also set the event, or the caller waits forever.
+        // point should also set the event, or the caller is released only once the task has ended.
         if(acquireStartResult is not null)
         {
             acquireStartResult.Error = error;
@@ -883,6 +890,8 @@ public class CameraDevice : BaseDevice<ICameraDriver>
 
             CurrentCameraSettings = cameraSettings;
             CurrentStorageSettings = storageSettings;
+            _pendingDeviceUserSettings!.CameraSettings = cameraSettings;
+            _pendingDeviceUserSettings.StorageSettings = storageSettings;
 
             _requestedAOIWidth = cameraSettingsObject.AOIWidth;
             _requestedAOIHeight = cameraSettingsObject.AOIHeight;

@@ -110,10 +110,8 @@ public class SoftwareCameraDriver : ICameraDriver
 
     public string? AcquireInitialize(bool camera1, bool camera2)
     {
-        if (acquisitionStarted)
-        {
-            throw new("Acquisition has already been started.");
-        }
+        // Arming again after an acquisition that never ran (the device returned early after
+        // arming) starts afresh.
         acquisitionStarted = true;
 
         return null;

@@ -1045,7 +1045,7 @@ internal static class AcquisitionCommandsHelper
                     break;
                 }
 
-            case RegionType.Grid:
+            case RegionType.Rectangle:
                 {
                     // Get step count.
                     var stepCount = (int)Math.Round(regionSettings.Height / regionSettings.StepSize);
@@ -1118,7 +1118,7 @@ internal static class AcquisitionCommandsHelper
                     break;
                 }
 
-            case RegionType.RoundROI:
+            case RegionType.Ellipse:
                 {
                     // Get step count.
                     var stepCount = (int)Math.Round(regionSettings.Height / regionSettings.StepSize);
@@ -1206,7 +1206,7 @@ internal static class AcquisitionCommandsHelper
                 }
 
             default:
-                // Region types other than Point, Line, Grid and RoundROI are rejected.
+                // Region types other than Point, Line, Rectangle and Ellipse are rejected.
                 throw new ArgumentException($"Region type {regionSettings.Type} not supported for photomanipulation scan.");
         }
 

@@ -87,7 +87,7 @@ public class UserSettingsList<T> : ModifiableObject, IUserSettingsList<T>, IRena
         }
     }
 
-    public void Add(T item)
+    private void Add(T item)
     {
         lock (ObjectLock)
         {

@@ -58,7 +58,7 @@ internal class ImageGetCommand : BaseCommand<CameraDevice>
         var currentMetadata = source.Buffer.Metadata;
         // ChannelIndex is 1-based and is shifted down, so channel 1 becomes 0.
         DatasetPosition datasetPosition = new(currentMetadata.TimePoint, currentMetadata.SettingsProfile, currentMetadata.Position, currentMetadata.TileId,
-            1, ViewIndex, ChannelIndex - 1);
+            Plane, ViewIndex, ChannelIndex - 1);
         // Each supplied value replaces only its own coordinate.
         if (TimePoint is not null)
             datasetPosition = datasetPosition with { TimePoint = TimePoint.Value };

@@ -20,7 +20,7 @@ namespace ImageViewer
 
         public Models.ImageViewer ImageViewer { get; private set; } = null!;
 
-        public ImageViewerContainerControl ImageViewerContainerControl { get; private set; } = null!;
+        public ImageViewerContainerControl ImageViewerContainerControl { get; private set; }
 
 
 

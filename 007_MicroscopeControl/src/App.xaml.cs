@@ -190,7 +190,7 @@ namespace MicroscopeControl
                 }
             }
 
-            if (!Directory.Exists(MicroscopeDirectory) || !Directory.Exists(DriversDirectory) || !Directory.Exists(UserDirectory))
+            if (!Directory.Exists(MicroscopeDirectory) || !Directory.Exists(ObjectiveDirectory) || !Directory.Exists(DriversDirectory) || !Directory.Exists(UserDirectory))
             {
                 return "Application cannot be started. Could not find directory with application settings.";
             }

@@ -206,6 +206,7 @@ public class PhotomanipulationOverlayViewModel : BaseViewModel
     /// </summary>
     public void Update()
     {
+        RegionSettings.Update();
         bool updated = false;
         if (_imageDisplay.Metadata != _metadata)
         {

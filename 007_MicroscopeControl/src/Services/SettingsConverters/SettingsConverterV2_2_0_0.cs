@@ -19,7 +19,7 @@ namespace MicroscopeControl.Services.SettingsConverters
         /// The path to the application settings file relative to the settings directory. Note that this file is also
         /// used by other application components.
         /// </summary>
-        private const string ApplicationSettingsFile = "Microscope\\ApplicationSettings.json";
+        private static readonly string ApplicationSettingsFile = Path.Combine("Microscope", "ApplicationSettings.json");
 
         /// <summary>
         /// The path to the photomanipulation driver settings file relative to the settings directory.

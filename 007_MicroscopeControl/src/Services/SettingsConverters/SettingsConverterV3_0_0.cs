@@ -28,7 +28,7 @@ public class SettingsConverterV3_0_0 : ISettingsConverter
     /// <summary>
     /// File name containing the application settings.
     /// </summary>
-    private const string ApplicationSettingsFile = @"Microscope\ApplicationSettings.json";
+    private static readonly string ApplicationSettingsFile = Path.Combine("Microscope", "ApplicationSettings.json");
 
     /// <summary>
     /// File name containing the microscope settings.

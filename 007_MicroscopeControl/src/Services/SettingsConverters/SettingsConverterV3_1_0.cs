@@ -1,4 +1,3 @@
-using JsonCommandServerComponent;
 using SoftwareCommon.Services.LogManager;
 using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.Utilities;
@@ -60,7 +59,7 @@ public class SettingsConverterV3_1_0 :ISettingsConverter
                             string? convertedSettings = null;
                             // The first region converter error aborts the run, leaving files
                             // already rewritten and skipping the version update.
-                            var error = new Photomanipulation.Services.SettingsConverters.RegionSettingsConverterV3_1_0().Convert(data, ref convertedSettings, logManager);
+                            var error = new Photomanipulation.Services.SettingsConverters.RegionSettingsConverterV3_1_0().Convert(data, out convertedSettings, logManager);
                             if (error != null)
                             {
                                 return error;

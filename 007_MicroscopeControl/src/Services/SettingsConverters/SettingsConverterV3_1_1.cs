@@ -1,4 +1,3 @@
-using JsonCommandServerComponent;
 using SoftwareCommon.Services.LogManager;
 using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.Utilities;
@@ -18,7 +17,7 @@ public class SettingsConverterV3_1_1 : ISettingsConverter
         try
         {
             logManager?.Debug("Converting application settings");
-            string appSettings = Path.Combine(settingsDirectory,"Microscope\\ApplicationSettings.json");
+            string appSettings = Path.Combine(settingsDirectory, "Microscope", "ApplicationSettings.json");
             var data = Json.LoadFromJsonFile<Dictionary<string, object>>(appSettings);
 
             // 4 GiB, which is 4 × 1024³ = 4294967296 bytes. The long suffix keeps this from

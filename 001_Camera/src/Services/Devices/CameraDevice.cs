@@ -499,11 +499,7 @@ public class CameraDevice : BaseDevice<ICameraDriver>
         // here means the acquisition started, not that it finished. A task the device thread
         // skips (device not Ready) never signals: once the device is idle without the signal,
         // its error is returned.
-        while (!result.AcquireStartFinished.Wait(100))
-        {
-            DeviceTaskResult ready = WaitReady(0);
-            if (ready.Error != "Device was not ready within the specified timeout." && !result.AcquireStartFinished.IsSet) return ready;
-        }
+        result.AcquireStartFinished.Wait();
 
         return new DeviceTaskResult(result.Error, null);
     }

@@ -67,6 +67,14 @@ public class CameraTests
         Assert.Equal((512, 512), (camera.AOIWidth, camera.AOIHeight));
         Assert.Equal(ImageFormat.Png, camera.StorageFormat);
         Assert.False(camera.CanUseJetraw);
+
+        // A reconnect applies the profiles chosen last.
+        var small = camera.CameraSettings.AddNewItem("Small");
+        small.AOIWidth = 256;
+        Assert.Null(camera.Set("Small", "Default").Error);
+        Assert.Null(camera.Disconnect().Error);
+        Assert.Null(camera.Connect().Error);
+        Assert.Equal(("Small", 256), (camera.CurrentCameraSettings, camera.AOIWidth));
     }
 
     [Fact]
@@ -89,6 +97,8 @@ public class CameraTests
         AssertSuccess(client.Send("CAM", "DisplayedViewSet", new { View = 1 }));
         Assert.Equal("View is not valid, should be between 1 and 1.", (string?)client.Send("CAM", "DisplayedViewSet", new { View = 2 })["ErrorMessage"]);
         Assert.Equal("No image available!", (string?)client.Send("CAM", "ImageInfoGet")["ErrorMessage"]);
+        Assert.Equal("No max projection available for the specified projection type.",
+            (string?)client.Send("CAM", "GetMaxProjection")["ErrorMessage"]);
     }
 
     [Fact]

@@ -499,7 +499,11 @@ public class CameraDevice : BaseDevice<ICameraDriver>
         // here means the acquisition started, not that it finished. A task the device thread
         // skips (device not Ready) never signals: once the device is idle without the signal,
         // its error is returned.
-        result.AcquireStartFinished.Wait();
+        while (!result.AcquireStartFinished.Wait(100))
+        {
+            DeviceTaskResult ready = WaitReady(0);
+            if (ready.Error != "Device was not ready within the specified timeout." && !result.AcquireStartFinished.IsSet) return ready;
+        }
 
         return new DeviceTaskResult(result.Error, null);
     }

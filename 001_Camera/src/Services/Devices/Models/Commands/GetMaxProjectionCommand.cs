@@ -60,7 +60,7 @@ internal class GetMaxProjectionCommand : BaseCommand<CameraDevice>
         };
 
         // Get the max projection provider from optional data
-        var maxProvider = source.ImageProvider.GetOptionalData(key) as ImageIO.Services.ImageProviders.IImageProvider;
+        var maxProvider = source.ImageProvider?.GetOptionalData(key) as ImageIO.Services.ImageProviders.IImageProvider;
         // Optional data that is missing or is not an image provider means no projection is
         // available.
         if (maxProvider is null)

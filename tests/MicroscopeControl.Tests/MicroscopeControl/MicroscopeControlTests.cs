@@ -5,7 +5,6 @@ using AcquisitionController;
 using Camera;
 using FilterWheel;
 using IlluminationModule;
-using ImageViewer;
 using JsonCommandServer;
 using JsonCommandServer.Models.Settings;
 using MicroscopeCommon.Services.SettingsManager;
@@ -27,13 +26,14 @@ public class MicroscopeControlTests
 {
     /// <summary>
     /// App.ComponentTypes, in its order. App derives from WPF's Application, so reading its static
-    /// field would load PresentationFramework, which the test process cannot.
+    /// field would load PresentationFramework, which the test process cannot. ImageViewer is left out:
+    /// with photomanipulation present its overlay view model holds a WPF Point (ImageViewerTests start it).
     /// </summary>
     private static readonly Type[] ComponentTypes =
     [
         typeof(IlluminationModuleComponent), typeof(PhotomanipulationComponent), typeof(FilterWheelComponent),
         typeof(AcquisitionControllerComponent), typeof(StageXYZComponent), typeof(ObjectiveBlockComponent),
-        typeof(ImageViewerComponent), typeof(CameraComponent), typeof(TimeLapseControllerComponent),
+        typeof(CameraComponent), typeof(TimeLapseControllerComponent),
         typeof(JsonCommandServerComponent), typeof(PyMCSLauncherComponent),
     ];
 
@@ -43,7 +43,7 @@ public class MicroscopeControlTests
         using var microscope = TestMicroscope.Start(ComponentTypes);
 
         Assert.Null(microscope.Services.SettingsManager.LoadMicroscopeSettings(out var settings));
-        Assert.Equal(settings.Components.Order(), microscope.Components.Select(c => c.Name).Order());
+        Assert.Equal(settings.Components.Where(c => c != "IMVIEWER").Order(), microscope.Components.Select(c => c.Name).Order());
         Assert.Empty(microscope.Prompts);
 
         // The main window's status follows the command server.

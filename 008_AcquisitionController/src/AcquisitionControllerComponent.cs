@@ -33,6 +33,7 @@ public class AcquisitionControllerComponent : BaseDeviceComponent<AcquisitionCon
     MenuItem _legacyModeEnabledMenuItem;
     AcquisitionControllerViewModel _viewModel;
 
+    public AcquisitionControllerViewModel ViewModel => _viewModel;
     protected override AcquisitionControllerViewModel DeviceViewModel => _viewModel;
 
     public override string Initialize(string name, string label, MicroscopeAppServices services)

@@ -2,8 +2,13 @@ using System.Collections.Immutable;
 
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Components;
+using MicroscopeCommon.UI.ComponentUIBundle;
+
+using AcquisitionController;
 
 using TimeLapseController.Models.Settings;
+using TimeLapseController.Services;
+using TimeLapseController.UI;
 
 namespace TimeLapseController;
 
@@ -14,6 +19,8 @@ namespace TimeLapseController;
 public class TimeLapseControllerComponent : BaseComponent
 {
     public TimeLapseController TimeLapseController { get; private set; } = null!;
+
+    public TimeLapseControllerViewModel ViewModel { get; private set; } = null!;
 
     private TimeLapseControllerComponentSettings _settings = null!;
 
@@ -44,6 +51,21 @@ public class TimeLapseControllerComponent : BaseComponent
 
         TimeLapseController = new TimeLapseController(components);
 
+        var acquisitionController = components.FirstOrDefault(c => c.Name == _settings.AcquisitionControllerName) as AcquisitionControllerComponent;
+        ViewModel = new TimeLapseControllerViewModel(new AcquisitionRunner(_settings, components), acquisitionController?.ViewModel, Services);
+
         return null;
+    }
+
+    public override ComponentUIBundle GetUI()
+    {
+        return base.GetUI().AddPanels([new PanelInfo(new TimeLapseControllerPanel(ViewModel), PanelLocation.TimeLapseControllerSection)]);
+    }
+
+    public override void UpdateUI()
+    {
+        base.UpdateUI();
+
+        ViewModel.Update();
     }
 }

@@ -1,29 +1,30 @@
 // Stand-in for SmarAct's MCS2 programming API (SmarActCTL, the vendor's native SmarActCTL library and its
 // .NET wrapper), which cannot be had here. Only the members SmarActMCS2.cs calls. It behaves as
 // "no controller found": Open fails, so the SmarAct stage driver never connects; the Software
-// stage driver is what runs here. Constant values as the MCS2 API documents them.
+// stage driver is what runs here. Constants are distinct values
+// of this stand-in, compared only by name.
 namespace StageXYZ.Services.Drivers.SmarActMCSStageXYZDriver.Utilities;
 
 public static class SmarActCTL
 {
-    public const uint ERROR_NONE = 0x0000;
-    public const uint ERROR_TIMEOUT = 0x0004;
+    public const uint ERROR_NONE = 0;
+    public const uint ERROR_TIMEOUT = 1;
 
-    public const uint EVENT_MOVEMENT_FINISHED = 0x0001;
-    public const uint EVENT_REFERENCE_FOUND = 0x0003;
+    public const uint EVENT_MOVEMENT_FINISHED = 1;
+    public const uint EVENT_REFERENCE_FOUND = 2;
 
-    public const uint PKEY_MOVE_MODE = 0x03050087;
-    public const uint PKEY_CHANNEL_STATE = 0x0305000F;
-    public const uint PKEY_POSITION = 0x0305001D;
-    public const uint PKEY_HOLD_TIME = 0x03050028;
-    public const uint PKEY_MOVE_VELOCITY = 0x03050029;
-    public const uint PKEY_RANGE_LIMIT_MIN = 0x02040020;
-    public const uint PKEY_RANGE_LIMIT_MAX = 0x02040021;
-    public const uint PKEY_REFERENCING_OPTIONS = 0x0307005D;
+    public const uint PKEY_MOVE_MODE = 1;
+    public const uint PKEY_CHANNEL_STATE = 2;
+    public const uint PKEY_POSITION = 3;
+    public const uint PKEY_HOLD_TIME = 4;
+    public const uint PKEY_MOVE_VELOCITY = 5;
+    public const uint PKEY_RANGE_LIMIT_MIN = 6;
+    public const uint PKEY_RANGE_LIMIT_MAX = 7;
+    public const uint PKEY_REFERENCING_OPTIONS = 8;
 
     public const int MOVE_MODE_CL_ABSOLUTE = 0;
-    public const int SA_CTL_REF_OPT_BIT_START_DIR = 0x1;
-    public const int CH_STATE_BIT_IS_REFERENCED = 0x0080;
+    public const int SA_CTL_REF_OPT_BIT_START_DIR = 1;
+    public const int CH_STATE_BIT_IS_REFERENCED = 1;
 
     // Any code other than ERROR_NONE is a failure to the caller: no controller is ever found.
     private const uint NoController = 0xFFFF;

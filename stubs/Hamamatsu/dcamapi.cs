@@ -64,7 +64,6 @@ public struct DCAMCAP_TRANSFERINFO
 public enum DCAM_PIXELTYPE
 {
     NONE,
-    MONO8,
     MONO16
 }
 
@@ -90,19 +89,18 @@ public enum DCAMIDPROP
 
 public static class DCAMPROP
 {
-    public enum TRIGGERSOURCE { INTERNAL, EXTERNAL, SOFTWARE }
+    public enum TRIGGERSOURCE { EXTERNAL }
 
-    public enum TRIGGERACTIVE { EDGE, LEVEL }
+    public enum TRIGGERACTIVE { LEVEL }
 
-    public enum TRIGGERPOLARITY { NEGATIVE, POSITIVE }
+    public enum TRIGGERPOLARITY { POSITIVE }
 
     public enum MODE { OFF, ON }
 }
 
 public enum DCAMCAP_START
 {
-    SEQUENCE,
-    SNAP
+    SEQUENCE
 }
 
 public static class dcamapi

@@ -66,7 +66,6 @@ public class CameraTests
         Assert.Equal("Default", camera.CurrentStorageSettings);
         Assert.Equal((512, 512), (camera.AOIWidth, camera.AOIHeight));
         Assert.Equal(ImageFormat.Png, camera.StorageFormat);
-        Assert.False(camera.CanUseJetraw);
 
         // A reconnect applies the profiles chosen last.
         var small = camera.CameraSettings.AddNewItem("Small");

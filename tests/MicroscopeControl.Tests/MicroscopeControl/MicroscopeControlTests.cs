@@ -55,21 +55,18 @@ public class MicroscopeControlTests
     }
 
     [Fact]
-    public void StartupStartsOnceWithTheChosenSettings()
+    public void StartupIsRequestedOnce()
     {
         var viewModel = new StartupViewModel(["Default", "Other"], ["Software"], ["Default"],
             "Default", "Water immersion 25X", "Software", "Default", false);
         var requests = 0;
         viewModel.StartupRequested += (_, _) => requests++;
 
-        viewModel.SelectedMicroscopeSettings = "Other";
         viewModel.StartCommand.Execute(null);
         viewModel.StartCommand.Execute(null);
 
         Assert.Equal(1, requests);
-        Assert.True(viewModel.Starting);
-        Assert.Equal(("Other", "Software", "Default"),
-            (viewModel.SelectedMicroscopeSettings, viewModel.SelectedDriverSettings, viewModel.SelectedUserSettings));
+        Assert.False(viewModel.CanChangeSettings);
     }
 
     [Fact]

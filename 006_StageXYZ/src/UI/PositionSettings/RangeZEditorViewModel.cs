@@ -30,7 +30,6 @@ public class RangeZEditorViewModel : BaseEditionViewModel<PositionUserSettings>
     private Tuple<double, double, double>? _stagePosition;
     private bool _isLoadingModel;
     private CenterXYZEditorViewModel _centerXYZEditor = null!;
-    private double? _rangeZ;
     private double? _rangeZEdit;
     private RangeMarkerSetterType _currentRangeZMarkerType;
     private bool _canEditRangeZ;
@@ -58,12 +57,6 @@ public class RangeZEditorViewModel : BaseEditionViewModel<PositionUserSettings>
             _centerXYZEditor = value;
             _centerXYZEditor.PropertyChanged += CenterXYZEditorOnPropertyChanged;
         }
-    }
-
-    public double? RangeZ
-    {
-        get => _rangeZ;
-        private set => SetProperty(ref _rangeZ, value);
     }
 
     public double? RangeZEdit
@@ -319,17 +312,11 @@ public class RangeZEditorViewModel : BaseEditionViewModel<PositionUserSettings>
         }
     }
 
-    protected override void OnModelChanged()
-    {
-        base.OnModelChanged();
-        RangeZ = Model.RangeZ;
-    }
-
     protected override void OnModelPermissionChanged()
     {
         base.OnModelPermissionChanged();
 
-        CanEditRangeZ = !Model.IsPropertyFrozen(nameof(RangeZ));
+        CanEditRangeZ = !Model.IsPropertyFrozen(nameof(Model.RangeZ));
     }
 
     private void RangeZMarkersEditOnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)

@@ -15,10 +15,7 @@ public class TaskOrchestrator : IDisposable
 
     public TaskOrchestrator(MemoryManager.MemoryManager memoryManager)
     {
-        MemoryManager = memoryManager;
     }
-
-    public MemoryManager.MemoryManager MemoryManager { get; }
 
     public void AddPendingTask(ITask task, string name, TaskPriority priority)
     {

@@ -18,7 +18,7 @@ public class UserSettingsListBoxViewModel<TSettings, TViewModel> : BaseViewModel
 
     /// <param name="modelList">The list edited.</param>
     /// <param name="services">Passed to the item view models.</param>
-    /// <param name="conversionManager">Converts settings of older versions brought into the list; kept for the list's view.</param>
+    /// <param name="conversionManager">Not used by the list box.</param>
     /// <param name="viewModelFactory">Creates an item's view model; without it the view model is
     /// created by its (model, services) constructor.</param>
     public UserSettingsListBoxViewModel(UserSettingsList<TSettings> modelList, AppServices services,
@@ -26,15 +26,12 @@ public class UserSettingsListBoxViewModel<TSettings, TViewModel> : BaseViewModel
                                         Func<TSettings, TViewModel>? viewModelFactory = null)
     {
         _modelList = modelList;
-        ConversionManager = conversionManager;
         viewModelFactory ??= model => (TViewModel)Activator.CreateInstance(typeof(TViewModel), model, services)!;
         Items = new UserSettingsObservableCollection<TSettings, TViewModel>(modelList, viewModelFactory);
         AddCommand = new ViewModelCommand(Add);
         RemoveCommand = new ViewModelCommand(Remove);
         RemoveCommand.Disable(nameof(SelectedItem));
     }
-
-    protected UserSettingsConversionManager? ConversionManager { get; }
 
     public UserSettingsObservableCollection<TSettings, TViewModel> Items { get; }
 

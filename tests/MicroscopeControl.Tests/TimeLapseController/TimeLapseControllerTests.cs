@@ -64,10 +64,13 @@ public class TimeLapseControllerTests
         using var client = JsonTestClient.Connect();
         string folder = Prepare(microscope);
         var panel = microscope.Get<TimeLapseControllerComponent>().ViewModel;
+        // The sample's illumination filter wheel is set before the stack.
+        panel.SettableDevices.Single().SelectedSettings = "GFP";
 
         Click(panel, panel.AcquireCommand);
 
         Assert.Empty(microscope.Prompts);
+        Assert.Equal("GFP", microscope.Get<FilterWheelComponent>().Device.CurrentFilter);
         // Z1 has 10 planes; one channel, the illumination preset.
         var size = microscope.Get<CameraComponent>().Device.Buffer.Metadata!.ImageSize;
         Assert.Equal((10, 1), (size.Planes, size.Channels));

@@ -501,8 +501,7 @@ public class CameraDevice : BaseDevice<ICameraDriver>
         // its error is returned.
         while (!result.AcquireStartFinished.Wait(100))
         {
-            DeviceTaskResult ready = WaitReady(0);
-            if (ready.Error != "Device was not ready within the specified timeout." && !result.AcquireStartFinished.IsSet) return ready;
+            if (!IsTaskRunning && !result.AcquireStartFinished.IsSet) return WaitReady(0);
         }
 
         return new DeviceTaskResult(result.Error, null);

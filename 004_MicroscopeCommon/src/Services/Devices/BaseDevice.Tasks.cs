@@ -33,6 +33,11 @@ namespace MicroscopeCommon.Services.Devices
         // Protected methods
 
         /// <summary>
+        /// True while a task is queued or running on the device thread.
+        /// </summary>
+        protected bool IsTaskRunning => !_taskCompletedEvent.IsSet;
+
+        /// <summary>
         /// Runs the task on the device thread and waits for its result.
         /// </summary>
         protected DeviceTaskResult InvokeTask(Func<string?> task, string taskName, IImmutableList<DeviceStatus>? supportedStatus = null, DeviceTaskOptions options = DeviceTaskOptions.None)

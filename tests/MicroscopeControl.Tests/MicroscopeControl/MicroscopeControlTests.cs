@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using AcquisitionController;
 using Camera;
@@ -105,7 +104,7 @@ public class MicroscopeControlTests
         try
         {
             // The sample settings as version 3.0.0 wrote them.
-            CopyDirectory(SampleSettingsDirectory(), directory);
+            TestMicroscope.CopyDirectory(TestMicroscope.SampleSettingsDirectory(), directory);
             var microscope = Path.Combine(directory, "Microscope", "Default");
             Json.SetProperty(Path.Combine(directory, "Microscope", "ApplicationSettings.json"), "Version", "3.0.0");
             Json.SetProperty(Path.Combine(microscope, "CAM_Component.json"), "JetrawDevice", "GPU");
@@ -134,19 +133,6 @@ public class MicroscopeControlTests
         finally
         {
             Directory.Delete(directory, true);
-        }
-    }
-
-    private static string SampleSettingsDirectory([CallerFilePath] string sourceFile = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", "..", "..", "007_MicroscopeControl", "Settings"));
-
-    private static void CopyDirectory(string source, string destination)
-    {
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(destination, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
         }
     }
 }

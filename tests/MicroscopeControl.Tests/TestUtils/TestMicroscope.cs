@@ -129,10 +129,11 @@ public sealed class TestMicroscope : IDisposable
         if (error != null) throw new InvalidOperationException($"{name}: {error}");
     }
 
-    private static string SampleSettingsDirectory([CallerFilePath] string sourceFile = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", "..", "..", "007_MicroscopeControl", "Settings"));
+    internal static string SampleSettingsDirectory() => Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "..", "007_MicroscopeControl", "Settings"));
 
-    private static void CopyDirectory(string source, string destination)
+    private static string SourceDirectory([CallerFilePath] string sourceFile = "") => Path.GetDirectoryName(sourceFile)!;
+
+    internal static void CopyDirectory(string source, string destination)
     {
         foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {

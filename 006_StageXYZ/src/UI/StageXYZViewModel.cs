@@ -119,6 +119,8 @@ namespace StageXYZ.UI {
             MoveTopCommand = new ViewModelCommand(MoveTop);
             MoveCenterCommand = new ViewModelCommand(MoveCenter);
             MoveBottomCommand = new ViewModelCommand(MoveBottom);
+            PlaneUpCommand = new ViewModelCommand(PlaneUp);
+            PlaneDownCommand = new ViewModelCommand(PlaneDown);
             MoveLoadCommand = new ViewModelCommand(MoveLoad);
             MoveImagingCommand = new ViewModelCommand(MoveImaging);
             SetSpeedXCommand = new ViewModelCommand(SetSpeedX);
@@ -407,6 +409,20 @@ namespace StageXYZ.UI {
         }
 
         /// <summary>
+        /// Moves the stage one plane towards the plane that <see cref="StageXYZDevice.BeginMoveTop"/> goes to.
+        /// </summary>
+        public void PlaneUp() {
+            MovePlane(_stageXYZDevice.ZStackDirection == 1 ? 1 : -1);
+        }
+
+        /// <summary>
+        /// Moves the stage one plane towards the plane that <see cref="StageXYZDevice.BeginMoveBottom"/> goes to.
+        /// </summary>
+        public void PlaneDown() {
+            MovePlane(_stageXYZDevice.ZStackDirection == 1 ? -1 : 1);
+        }
+
+        /// <summary>
         /// Moves the stage to the load position.
         /// </summary>
         public void MoveLoad() {
@@ -542,6 +558,17 @@ namespace StageXYZ.UI {
             DeviceTaskResult result = _stageXYZDevice.BeginMove(position, stack, plane);
             if (result.Error is not null) {
                 Services.PromptService.ShowError("Move: " + result.Error);
+            }
+        }
+
+        /// <summary>
+        /// Moves from the device's current plane by the given number of planes; with no current
+        /// Z stack or plane it does nothing. The device refuses a plane past either end.
+        /// </summary>
+        private void MovePlane(int planes) {
+            if (_stageXYZDevice.CurrentPosition is { } position && _stageXYZDevice.CurrentZStack is { } stack &&
+                _stageXYZDevice.CurrentPlane is { } plane) {
+                Move(position, stack, plane + planes);
             }
         }
 

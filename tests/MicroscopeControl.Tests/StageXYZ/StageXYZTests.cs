@@ -82,6 +82,27 @@ public class StageXYZTests
     }
 
     [Fact]
+    public void PanelStepsOnePlaneUpAndDown()
+    {
+        using var microscope = TestMicroscope.Start(typeof(StageXYZComponent));
+        var stage = microscope.Get<StageXYZComponent>();
+        Assert.Null(stage.Device.Move("P1", "Z1", 5).Error);
+
+        // Stack direction 1: the top is Z1's last plane (BeginMoveTop), 1 µm per plane below P1's centre + 4.5 µm.
+        stage.ViewModel.PlaneUpCommand.Execute(null);
+        Assert.Null(stage.Device.WaitReady().Error);
+        Assert.Equal((6, -0.5), (stage.Device.CurrentPlane, stage.Device.CurrentPositionZ));
+        stage.ViewModel.PlaneDownCommand.Execute(null);
+        Assert.Null(stage.Device.WaitReady().Error);
+        Assert.Equal((5, 0.5), (stage.Device.CurrentPlane, stage.Device.CurrentPositionZ));
+
+        Assert.Null(stage.Device.Move("P1", "Z1", 1).Error);
+        stage.ViewModel.PlaneDownCommand.Execute(null);
+        Assert.Equal("Z-Stack plane must be larger than zero.", stage.Device.WaitReady().Error);
+        Assert.Equal(1, stage.Device.CurrentPlane);
+    }
+
+    [Fact]
     public void MarkedZRangeSetsPlanesFromPosition()
     {
         using var microscope = TestMicroscope.Start(typeof(StageXYZComponent));

@@ -24,7 +24,7 @@ namespace EnvironmentControl;
 public partial class App : Application
 {
     private const string ApplicationName = "Environment Control";
-    private const string ApplicationDirectoryName = "Cyvonex EnvironmentControl";
+    private const string ApplicationDirectoryName = "EnvironmentControl";
     private const int UIUpdateIntervalMS = 250;
 
     // Regulator tuning (Kp in ml/min per %, Ki in ml/min per %·s, Kd in ml/min per %/s, full flow in

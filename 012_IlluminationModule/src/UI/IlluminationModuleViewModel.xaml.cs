@@ -77,7 +77,6 @@ namespace IlluminationModule.UI
 
             _currentTranslationZUser = 0.0;
 
-            SetCommand = new ViewModelCommand(Set);
             UpdateObjectiveOffsetsCommand = new ViewModelCommand(UpdateObjectiveOffsets);
             SaveFactoryOffsetsCommand = new ViewModelCommand(SaveFactoryOffsets);
             RestoreFactoryOffsetsCommand = new ViewModelCommand(RestoreFactoryOffsets);
@@ -154,7 +153,6 @@ namespace IlluminationModule.UI
             }
         }
 
-        public ViewModelCommand SetCommand { get; }
         public ViewModelCommand UpdateObjectiveOffsetsCommand { get;}
         public ViewModelCommand SaveFactoryOffsetsCommand { get;}
         public ViewModelCommand RestoreFactoryOffsetsCommand { get; }
@@ -176,22 +174,6 @@ namespace IlluminationModule.UI
             }
 
             Services.PromptService.ShowInfo("Base offsets saved.");
-        }
-
-        /// <summary>
-        /// Applies the selected illumination preset, with the selected position alignment if any.
-        /// </summary>
-        private void Set()
-        {
-            if (IlluminationSettingsListBox.SelectedItem == null)
-            {
-                Services.PromptService.ShowError("Set: Illumination settings have to be selected.");
-                return;
-            }
-            if (_illuminationModuleDevice.BeginSet(IlluminationSettingsListBox.SelectedItem.Name, PositionAlignmentSettingsListBox.SelectedItem?.Name) is { } res && res.Error != null)
-            {
-                Services.PromptService.ShowError("Set: " + res.Error);
-            }
         }
 
         private void UpdateObjectiveOffsets()

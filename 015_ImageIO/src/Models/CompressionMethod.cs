@@ -2,7 +2,6 @@ namespace ImageIO.Models;
 
 public enum CompressionMethod
 {
-    None,
     Lzw,
     Jetraw
 }

@@ -1,5 +1,4 @@
 using IlluminationModule;
-using IlluminationModule.UI;
 using JsonCommandServer;
 using ObjectiveBlock;
 using StageXYZ;
@@ -63,22 +62,5 @@ public class IlluminationModuleTests
         Assert.Equal(-0.5, client.Send("ILUM1", "OffsetBaseGet")["OffsetsBase"]![0]!["Scanner2Offset"]!.GetValue<double>());
         Assert.Equal("Base offset for branch 1 defined more than once.",
             (string?)client.Send("ILUM1", "OffsetsBaseSet", new { OffsetsBase = new[] { offsets[0], offsets[0] } })["ErrorMessage"]);
-    }
-
-    [Fact]
-    public void PanelAppliesSelectedPreset()
-    {
-        using var microscope = TestMicroscope.Start(typeof(IlluminationModuleComponent), typeof(StageXYZComponent), typeof(ObjectiveBlockComponent));
-        var device = microscope.Get<IlluminationModuleComponent>().Device;
-        // The panel's view model, as the component builds it.
-        var viewModel = new IlluminationModuleViewModel(device, microscope.Get<ObjectiveBlockComponent>(), microscope.Services);
-        double before = device.CurrentTranslationX;
-        device.IlluminationSettings.GetItem("Default")!.TranslationX += 2;
-
-        viewModel.IlluminationSettingsListBox.SelectedItem = viewModel.IlluminationSettingsListBox.Items.GetItem("Default");
-        viewModel.SetCommand.Execute(null);
-        Assert.Null(device.WaitReady(5000).Error);
-        Assert.Equal(before + 2, device.CurrentTranslationX, 9);
-        Assert.Empty(microscope.Prompts);
     }
 }

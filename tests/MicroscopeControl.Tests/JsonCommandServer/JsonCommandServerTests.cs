@@ -27,7 +27,7 @@ public class JsonCommandServerTests
             Error(client.Send("System", "Authenticate", new { AuthenticationSecretKey = "wrong" })));
 
         // The session stays open for the right key.
-        var key = File.ReadAllText(JsonTestClient.KeyFile);
+        var key = JsonTestClient.Key;
         Assert.True(client.Send("System", "Authenticate", new { AuthenticationSecretKey = key })["Success"]!.GetValue<bool>());
         Assert.True(client.Send("System", "Ping")["Success"]!.GetValue<bool>());
     }

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
+using JsonCommandServer.Utilities;
 using SoftwareCommon.Utilities;
 
 namespace MicroscopeControl.Tests;
@@ -19,10 +20,16 @@ public sealed class JsonTestClient : IDisposable
     public const int Port = 16951;
 
     /// <summary>
-    /// Where the server keeps the key (JsonAuthenticationUtils), under the temporary home.
+    /// The key as the server gets it (JsonAuthenticationUtils), under the temporary home.
     /// </summary>
-    public static string KeyFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "Alrinor Microsystems", "Cyvonex", "json_secret_key.txt");
+    public static string Key
+    {
+        get
+        {
+            string? error = JsonAuthenticationUtils.GetJsonSecretKey(out string key);
+            return error == null ? key : throw new InvalidOperationException(error);
+        }
+    }
 
     private readonly TcpClient _client;
     private readonly NetworkStream _stream;
@@ -51,7 +58,7 @@ public sealed class JsonTestClient : IDisposable
                 if (authenticate)
                 {
                     var response = jsonClient.Send("System", "Authenticate",
-                        new { AuthenticationSecretKey = File.ReadAllText(KeyFile).Trim() });
+                        new { AuthenticationSecretKey = Key });
                     if (!response["Success"]!.GetValue<bool>())
                         throw new InvalidOperationException((string?)response["ErrorMessage"]);
                 }

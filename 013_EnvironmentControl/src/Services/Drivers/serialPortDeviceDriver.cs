@@ -1,4 +1,4 @@
-using FilterWheel.Services.Drivers.Models;
+using EnvironmentControl.Services.Drivers.Models;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

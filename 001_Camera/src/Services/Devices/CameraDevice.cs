@@ -739,9 +739,10 @@ public class CameraDevice : BaseDevice<ICameraDriver>
             foreach (string key in MaxProjectionUtils.MaxProjectionKeys)
             {
                 IImageBuffer? projection = Buffer.GetOptionalData(key) as IImageBuffer;
-                parameters.ImageWriter!.InitializeWriting(projection, parameters.TimePoint,
+                error = parameters.ImageWriter!.InitializeWriting(projection, parameters.TimePoint,
                     parameters.SettingsProfile, parameters.Position, channelsUsed, optionalData.ToImmutable(),
                     key, false);
+                if (error is not null) return "Failed to initialize image writer: " + error;
 
                 using TaskRunner projectionSaverRunner = new($"Max projection saver for {key}", parameters.ImageWriter!.Tasks, Services, TaskPriority.High);
                 projectionSaverRunner.Start();

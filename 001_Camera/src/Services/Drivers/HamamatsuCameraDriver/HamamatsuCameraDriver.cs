@@ -763,10 +763,12 @@ public class HamamatsuCameraDriver : ICameraDriver
                                 return "Acquisition cancelled.";
                             }
 
-                            buffer.WriteImage(globalChannelIndex, view1 ? 1 : 0,
+                            error = buffer.WriteImage(globalChannelIndex, view1 ? 1 : 0,
                                 bufFrame.buf, bufFrame.rowbytes,
                                 _settings.View2Camera1FlipVertically,
                                 _view2OffsetLeft, _view2OffsetTop);
+                            if (error != null)
+                                return "Error while writing image to buffer: " + error;
                         }
                     }
                 }

@@ -202,7 +202,7 @@ public class PhotomanipulationOverlayViewModel : BaseViewModel
 
     /// <summary>
     /// Recomputes only when the metadata reference or a cached item's ModifiedVersion has changed,
-    /// so calling it often costs little.
+    /// or while a lookup is still missing, so calling it often costs little.
     /// </summary>
     public void Update()
     {
@@ -213,7 +213,7 @@ public class PhotomanipulationOverlayViewModel : BaseViewModel
             updated = true;
         }
 
-        if (_positionVersion != _position?.ModifiedVersion)
+        if (_photomanRegion == null || _positionVersion != _position?.ModifiedVersion)
         {
             updated = true;
         }

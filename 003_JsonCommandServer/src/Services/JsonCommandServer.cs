@@ -440,10 +440,10 @@ public class JsonCommandServer : IDisposable
             switch (property)
             {
                 case nameof(ICommand.ComponentName):
-                    componentName = value?.GetValue<string>();
+                    componentName = value is System.Text.Json.Nodes.JsonValue componentValue && componentValue.TryGetValue<string>(out var componentText) ? componentText : null;
                     break;
                 case nameof(ICommand.CommandName):
-                    commandName = value?.GetValue<string>();
+                    commandName = value is System.Text.Json.Nodes.JsonValue commandValue && commandValue.TryGetValue<string>(out var commandText) ? commandText : null;
                     break;
             }
 

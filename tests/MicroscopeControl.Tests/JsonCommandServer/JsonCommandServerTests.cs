@@ -81,6 +81,17 @@ public class JsonCommandServerTests
     }
 
     [Fact]
+    public void NamesThatAreNotTextAreRefused()
+    {
+        using var microscope = Start();
+        using var client = JsonTestClient.Connect(authenticate: false);
+
+        Assert.Equal("JSON representation of command is not valid or required fields 'ComponentName' or 'CommandName' do not exist.",
+            Error(client.SendJson(new JsonObject { ["ComponentName"] = 1, ["CommandName"] = "Ping" }).Response));
+        Assert.Equal("Client is not authenticated. Please send an authentication command first.", Error(client.Send("System", "Ping")));
+    }
+
+    [Fact]
     public void MalformedLengthEndsOnlyTheSession()
     {
         using var microscope = Start();

@@ -88,7 +88,11 @@ public sealed class JsonTestClient : IDisposable
         var request = arguments is null ? new JsonObject() : JsonSerializer.SerializeToNode(arguments, Json.DefaultJsonOptions)!.AsObject();
         request["ComponentName"] = componentName;
         request["CommandName"] = commandName;
+        return SendJson(request);
+    }
 
+    public (JsonNode Response, byte[] Data) SendJson(JsonObject request)
+    {
         // The default encoder writes non-ASCII characters as \uXXXX, so the request is ASCII.
         var json = Encoding.ASCII.GetBytes(request.ToJsonString());
         _stream.Write(BitConverter.GetBytes(json.Length));

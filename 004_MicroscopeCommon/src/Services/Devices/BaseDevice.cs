@@ -32,9 +32,13 @@ namespace MicroscopeCommon.Services.Devices
         private readonly ManualResetEventSlim _stopEvent = new(false);
         /// <summary>
         /// Set means no task is in flight. Invoke claims the single task slot by resetting it under
-        /// ObjectLock, and the device thread sets it again when the task is done.
+        /// ObjectLock. The device thread sets it again when the task is done, or, for synchronous
+        /// tasks, the caller sets it after reading the result.
         /// </summary>
         private readonly ManualResetEventSlim _taskCompletedEvent = new(true);
+        private readonly ManualResetEventSlim _taskFinishedEvent = new(false);
+        private bool _pendingTaskSynchronous;
+        private DeviceTaskState? _finishedTaskState;
         private readonly ManualResetEventSlim _taskPendingEvent = new(false);
         private Thread? _deviceThread;
         private Func<string?>? _pendingTask;
@@ -196,6 +200,7 @@ namespace MicroscopeCommon.Services.Devices
                         _pendingTask = task;
                         _pendingTaskName = taskName;
                         _pendingTaskSupportedStatus = supportedStatus;
+                        _pendingTaskSynchronous = synchronous;
                         _taskCompletedEvent.Reset();
                         _taskPendingEvent.Set();
                         break;
@@ -210,10 +215,13 @@ namespace MicroscopeCommon.Services.Devices
 
             if (synchronous)
             {
-                _taskCompletedEvent.Wait();
-                // The device thread writes the final state before it sets the completed event, so
-                // this read sees that task's result.
-                return new DeviceTaskResult(DeviceTaskState.Error, DeviceTaskState.ExecutionTime);
+                _taskFinishedEvent.Wait();
+                // The device thread stores the final state before it sets the finished event, and
+                // the slot stays claimed until this read is done, so it sees that task's result.
+                DeviceTaskState finishedState = _finishedTaskState!;
+                _taskFinishedEvent.Reset();
+                _taskCompletedEvent.Set();
+                return new DeviceTaskResult(finishedState.Error, finishedState.ExecutionTime);
             }
 
             return new DeviceTaskResult();
@@ -246,6 +254,7 @@ namespace MicroscopeCommon.Services.Devices
                     Func<string?> task;
                     string taskName;
                     IImmutableList<DeviceStatus> supportedStatus;
+                    bool synchronous;
 
                     // Get the pending operation and clear the properties and resetting the flag that must be reset inside the lock
                     lock (ObjectLock)
@@ -253,6 +262,7 @@ namespace MicroscopeCommon.Services.Devices
                         task = _pendingTask!;
                         taskName = _pendingTaskName!;
                         supportedStatus = _pendingTaskSupportedStatus!;
+                        synchronous = _pendingTaskSynchronous;
 
                         _pendingTask = null;
                         _pendingTaskName = null;
@@ -281,7 +291,16 @@ namespace MicroscopeCommon.Services.Devices
 
                         long start = Stopwatch.GetTimestamp();
 
-                        string? error = task();
+                        string? error;
+
+                        try
+                        {
+                            error = task();
+                        }
+                        catch (Exception ex)
+                        {
+                            error = ex.Message;
+                        }
 
                         // Ticks to milliseconds: 20,000 ticks at a 10,000,000 Hz frequency gives 2
                         // ms.
@@ -295,14 +314,32 @@ namespace MicroscopeCommon.Services.Devices
                     }
 
                     // Now it is safe to set the completed event
-                    _taskCompletedEvent.Set();
+                    _finishedTaskState = DeviceTaskState;
+
+                    if (synchronous)
+                    {
+                        _taskFinishedEvent.Set();
+                    }
+                    else
+                    {
+                        _taskCompletedEvent.Set();
+                    }
                 }
 
                 if (DeviceStatus == DeviceStatus.Ready && (double)(Stopwatch.GetTimestamp() - lastUpdate) / Stopwatch.Frequency > UpdateInterval)
                 {
                     lastUpdate = Stopwatch.GetTimestamp();
 
-                    string? error = Update();
+                    string? error;
+
+                    try
+                    {
+                        error = Update();
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex.Message;
+                    }
 
                     UpdateStatusFromDriver();
 
@@ -341,7 +378,14 @@ namespace MicroscopeCommon.Services.Devices
                 // Some cleanup tasks from device to driver
                 if (DeviceStatus != DeviceStatus.Disconnected)
                 {
-                    DisconnectTask();
+                    try
+                    {
+                        DisconnectTask();
+                    }
+                    catch (Exception)
+                    {
+                        // The result is ignored here.
+                    }
                 }
 
                 DeviceStatus = DeviceStatus.Disconnected;

@@ -39,10 +39,10 @@ public class FilterWheelTests
         Assert.Equal("GFP", device.CurrentFilter);
         Assert.Equal(2, device.CurrentPosition);
 
-        // A raw slot leaves the filter name as it was.
+        // A raw slot names no filter.
         AssertSuccess(client.Send("ILFW", "MoveTo", new { Position = 5 }));
         Assert.Equal(5, device.CurrentPosition);
-        Assert.Equal("GFP", device.CurrentFilter);
+        Assert.Null(device.CurrentFilter);
 
         Assert.Equal("Filter settings 'Nope' does not exit.", (string?)client.Send("ILFW", "Move", new { FilterName = "Nope" })["ErrorMessage"]);
         Assert.Equal("Filter position must be larger or equal to 1 and smaller or equal to 6.",

@@ -270,7 +270,13 @@ namespace FilterWheel.Services.Devices
 
         public DeviceTaskResult MoveTo(int position, bool force = false)
         {
-            return InvokeTask(() => MoveToTask(position, force), nameof(MoveTo));
+            return InvokeTask(() =>
+            {
+                var previousPosition = CurrentPosition;
+                var error = MoveToTask(position, force);
+                if (error != null || previousPosition != position) CurrentFilter = null;
+                return error;
+            }, nameof(MoveTo));
         }
 
         private string? MoveToTask(int position, bool force)

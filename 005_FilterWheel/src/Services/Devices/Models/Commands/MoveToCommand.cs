@@ -6,8 +6,8 @@ using MicroscopeCommon.Models.Commands;
 namespace FilterWheel.Services.Devices.Models.Commands
 {
     /// <summary>
-    /// Moves to a numbered slot directly. It bypasses named filters and leaves CurrentFilter
-    /// unchanged.
+    /// Moves to a numbered slot directly. It bypasses named filters, so CurrentFilter is kept
+    /// only when the wheel stays at its slot.
     /// </summary>
     internal class MoveToCommand : BaseCommand<FilterWheelDevice>
     {

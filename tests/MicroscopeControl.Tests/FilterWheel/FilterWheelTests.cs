@@ -94,6 +94,19 @@ public class FilterWheelTests
     }
 
     [Fact]
+    public void SerialDriverWithoutItsPortFailsToConnectAndShutsDown()
+    {
+        using var microscope = TestMicroscope.Start();
+        File.WriteAllText(Path.Combine(microscope.SettingsDirectory, "Drivers", "Software", "ILFW_Driver.json"),
+            """{"DriverType":"SerialFilterWheel","VIDs":[],"PIDs":[],"SNs":[],"COM":"/dev/no-such-wheel","BaudRate":9600,"ReadTimeout":500,"MoveCommandPrefix":"P","MoveCommandSuffix":"\r","MoveCommandResponse":"OK\r","GetPositionCommand":"P?\r","Echo":false}""");
+        var wheel = new FilterWheelComponent();
+        Assert.Null(wheel.Initialize("ILFW", "Filter wheel", microscope.Services));
+        Assert.Contains("Cannot connect to serial filter wheel.", wheel.Start());
+        Assert.Equal(DeviceStatus.Disconnected, wheel.Device.DeviceStatus);
+        wheel.Dispose();
+    }
+
+    [Fact]
     public void MAC6000DriverSendsMoveAndWaitsUntilIdle()
     {
         using var microscope = TestMicroscope.Start();

@@ -120,14 +120,18 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    return "Cannot connect to serial filter wheel. Port " + _comPortName + " is opened by another application.";
+                    errorMessage = "Cannot connect to serial filter wheel. Port " + _comPortName + " is opened by another application.";
+                    _comPortName = null;
+                    return errorMessage;
                 }
                 catch (IOException exc)
                 {
                     _logManager.Error(
                         "Filter wheel driver: Cannot open serial port " + _comPortName + ".",
                         exc);
-                    return "Cannot connect to serial filter wheel. Cannot open port " + _comPortName + ".";
+                    errorMessage = "Cannot connect to serial filter wheel. Cannot open port " + _comPortName + ".";
+                    _comPortName = null;
+                    return errorMessage;
                 }
                 // Registered only after Open succeeds, so a failed open leaves no entry behind.
                 _sharedSerialPorts[_comPortName!] = serialPortContext;
@@ -179,6 +183,15 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                     _logManager.Error(
                         "Filter wheel driver: Could not close serial port " + _comPortName + ".",
                         exc);
+                    _comPortName = null;
+                    IsConnected = false;
+                    try
+                    {
+                        serialPortContext.SerialPort.Dispose();
+                    }
+                    catch (IOException)
+                    {
+                    }
                     return "Could not properly close serial port.";
                 }
                 serialPortContext.SerialPort.Dispose();
@@ -257,7 +270,8 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                         // compared are the trailing window of MoveCommandResponse.Length bytes.
                         // With a 3-byte echo and "OK\r", the buffer holds 6 bytes and messageStart
                         // is 3.
-                        if (value == _settings.MoveCommandResponse[^1])
+                        if (value == _settings.MoveCommandResponse[^1] &&
+                            _readBufferSize >= _settings.MoveCommandResponse.Length)
                         {
                             int messageStart = (int)_readBufferSize - _settings.MoveCommandResponse.Length;
                             // Extra bytes between the echo and the response are logged but still

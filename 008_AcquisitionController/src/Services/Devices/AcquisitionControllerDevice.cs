@@ -651,8 +651,8 @@ namespace AcquisitionController.Services.Devices
                 }
 
                 (photomanStartCommand, scannersVoltage) = AcquisitionCommandsHelper.GeneratePhotomanStartCommands(_deviceSettings, _scannersVoltage, photomanParameters);
-                (scanCommands, scanVoltage) = AcquisitionCommandsHelper.GenerateScanPhotomanCommands(_deviceSettings, _scannersVoltage, selectedCameras, photomanParameters, regionSettings, illuminIntensities, (double)detectionMagnification);
-                (photomanEndCommand, scannersVoltageEnd) = AcquisitionCommandsHelper.GeneratePhotomanEndCommands(_deviceSettings, _scannersVoltage);
+                (scanCommands, scanVoltage) = AcquisitionCommandsHelper.GenerateScanPhotomanCommands(_deviceSettings, scannersVoltage, selectedCameras, photomanParameters, regionSettings, illuminIntensities, (double)detectionMagnification);
+                (photomanEndCommand, scannersVoltageEnd) = AcquisitionCommandsHelper.GeneratePhotomanEndCommands(_deviceSettings, scanVoltage);
             }
 
             // Check if there is anything wrong with the command.

@@ -69,6 +69,7 @@ public class AcquisitionCommands : ICloneable
 		}
 		else if (_ao[channel][^1].Duration > _maxCommandDuration)
 		{
+			_ao[channel].RemoveAt(_ao[channel].Count - 1);
 			throw new ArgumentException($"Duration of the instruction cannot exceed {_maxCommandDuration} microseconds.", nameof(duration));
 		}
 	}

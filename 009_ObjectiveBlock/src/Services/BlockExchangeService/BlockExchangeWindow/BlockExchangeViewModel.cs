@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Windows;
-using System.Windows.Threading;
 using MicroscopeCommon.Models.Settings;
 using MicroscopeCommon.Services;
 using SoftwareCommon.UI.Core;
@@ -96,7 +95,7 @@ public class BlockExchangeViewModel : BaseViewModel
                         IsBusy = false;
                         return;
                     }
-                    Dispatcher.CurrentDispatcher.Invoke(MoveToNextStep);
+                    Application.Current.Dispatcher.Invoke(MoveToNextStep);
                 });
                 break;
             

@@ -21,9 +21,9 @@ namespace Photomanipulation.UI
         public RegionSettingsViewModel(RegionUserSettings model, AppServices services) : base(model, services)
         {
             // Each list names the edits whose checks read this value. Step size reads type, width,
-            // height and exposure time, and rotation reads type.
+            // height and exposure time, and rotation and exposure time read type.
             RegisterProperty(nameof(TypeEdit), ValidateTypeEdit, [nameof(WidthEdit),
-                nameof(HeightEdit), nameof(StepSizeEdit), nameof(RotationEdit)]);
+                nameof(HeightEdit), nameof(StepSizeEdit), nameof(RotationEdit), nameof(ExposureTimeEdit)]);
             RegisterProperty(nameof(WidthEdit), ValidateWidthEdit, [nameof(StepSizeEdit)]);
             RegisterProperty(nameof(HeightEdit), ValidateHeightEdit, [nameof(StepSizeEdit)]);
             RegisterProperty(nameof(StepSizeEdit), ValidateStepSizeEdit);

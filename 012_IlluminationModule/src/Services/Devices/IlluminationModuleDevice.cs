@@ -176,8 +176,7 @@ public class IlluminationModuleDevice : BaseDevice<IIlluminationModuleDriver>, I
             lock (ObjectLock)
             {
                 // Compares modification counters: the active lists are the same objects as the
-                // pending ones until FreezeUserSettings clones them. The objective settings list
-                // is not part of this check.
+                // pending ones until FreezeUserSettings clones them.
                 if (_pendingDeviceUserSettings.ModifiedVersion != _activeDeviceUserSettings.ModifiedVersion)
                 {
                     return true;
@@ -189,6 +188,11 @@ public class IlluminationModuleDevice : BaseDevice<IIlluminationModuleDriver>, I
                 }
 
                 if (_pendingPositionAlignmentUserSettings.ModifiedVersion != _activePositionAlignmentUserSettings.ModifiedVersion)
+                {
+                    return true;
+                }
+
+                if (_pendingIlluminationObjectiveSettings.ModifiedVersion != _activeIlluminationObjectiveSettings.ModifiedVersion)
                 {
                     return true;
                 }

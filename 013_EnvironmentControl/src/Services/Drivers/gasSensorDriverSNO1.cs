@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -71,7 +72,7 @@ namespace EnvironmentControl.Services.Drivers
             // Check for data
             var matchO2Concentration = regexO2Concentration.Match(data);
             // Unlike the CO2 sensor, fractional readings are accepted here.
-            if (matchO2Concentration.Success && double.TryParse(matchO2Concentration.Groups["O2Conc"].Value, out double o2Concentration))
+            if (matchO2Concentration.Success && double.TryParse(matchO2Concentration.Groups["O2Conc"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double o2Concentration))
             {
                 // E.g. 20.9 with factor 100 gives 0.209.
                 concentrationsO2.Add(o2Concentration / factorO2);

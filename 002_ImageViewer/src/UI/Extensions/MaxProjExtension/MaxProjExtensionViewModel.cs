@@ -3,8 +3,8 @@ using SoftwareCommon.UI.Core;
 namespace ImageViewer.UI.Extensions.MaxProjExtension
 {
     /// <summary>
-    /// The viewer's max-projection extension. The first commit has no view for it, so it only
-    /// holds the viewer and has nothing to refresh.
+    /// The viewer's max-projection extension. It has no view, so it only holds the viewer and
+    /// has nothing to refresh.
     /// </summary>
     public class MaxProjExtensionViewModel : BaseViewModel
     {

@@ -1404,14 +1404,12 @@ internal static class AcquisitionCommandsHelper
                     }
                     else
                     {
-                        // The names are swapped against their contents: this one holds the
-                        // percentage span of the calibration segment and the next holds the
-                        // voltage span, so the formula is a plain linear interpolation. Example:
+                        // A plain linear interpolation over the calibration segment. Example:
                         // points (20 %, 1 V) and (60 %, 3 V) with 40 % requested give 1 + (20 /
                         // 40) * 2 = 2 V.
-                        var voltageDelta = settings.PhotomanExternalPercentage[upperIndex] - settings.PhotomanExternalPercentage[lowerIndex];
-                        var percentageDelta = settings.PhotomanExternalVoltage[upperIndex] - settings.PhotomanExternalVoltage[lowerIndex];
-                        voltage = settings.PhotomanExternalVoltage[lowerIndex] + (((percentage - settings.PhotomanExternalPercentage[lowerIndex]) / voltageDelta) * percentageDelta);
+                        var percentageDelta = settings.PhotomanExternalPercentage[upperIndex] - settings.PhotomanExternalPercentage[lowerIndex];
+                        var voltageDelta = settings.PhotomanExternalVoltage[upperIndex] - settings.PhotomanExternalVoltage[lowerIndex];
+                        voltage = settings.PhotomanExternalVoltage[lowerIndex] + (((percentage - settings.PhotomanExternalPercentage[lowerIndex]) / percentageDelta) * voltageDelta);
                     }
                 }
                 else

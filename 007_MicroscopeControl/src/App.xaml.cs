@@ -196,9 +196,9 @@ namespace MicroscopeControl
             }
 
             // Load application settings.
-            var errorInner = SettingsManager.LoadApplicationSettings(out _applicationSettings);
+            var loadError = SettingsManager.LoadApplicationSettings(out _applicationSettings);
             // null means success; _applicationSettings is filled through the out parameter.
-            return errorInner is not null ? "Application cannot be started. Could not read application settings file. " + errorInner : null;
+            return loadError is not null ? "Application cannot be started. Could not read application settings file. " + loadError : null;
         }
 
         // Initialization.
@@ -296,28 +296,28 @@ namespace MicroscopeControl
                     AppMutex);
 
             // Initialize components.
-            var errorBisInner = LoadAndInitializeComponents(services);
-            if (errorBisInner is not null)
+            var error = LoadAndInitializeComponents(services);
+            if (error is not null)
             {
-                Crash(errorBisInner);
+                Crash(error);
                 return;
             }
 
             UpdateStatus("Starting application...");
 
             // Prepare components.
-            errorBisInner = LoadComponentsDependencies();
-            if (errorBisInner is not null)
+            error = LoadComponentsDependencies();
+            if (error is not null)
             {
-                Crash(errorBisInner);
+                Crash(error);
                 return;
             }
 
             // Start components.
-            errorBisInner = StartComponents();
-            if (errorBisInner is not null)
+            error = StartComponents();
+            if (error is not null)
             {
-                Crash(errorBisInner);
+                Crash(error);
                 return;
             }
 

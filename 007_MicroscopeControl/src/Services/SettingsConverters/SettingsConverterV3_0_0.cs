@@ -491,7 +491,7 @@ public class SettingsConverterV3_0_0 : ISettingsConverter
                 // These three properties are required; a missing one makes the null-forgiving
                 // access throw, and the error message is returned to the caller. They are moved
                 // from the camera objective file to the objective block file written below.
-                var objectiveProperty = cameraSettings[ObjectiveProperty]!.GetValue<string>();
+                var objectiveName = cameraSettings[ObjectiveProperty]!.GetValue<string>();
                 var magnification = cameraSettings[MagnificationProperty]!.GetValue<double>();
                 var numericalAperture = cameraSettings[NumericalApertureProperty]!.GetValue<double>();
                 // The CAM_Objective.json file with the three properties removed is never saved
@@ -510,7 +510,7 @@ public class SettingsConverterV3_0_0 : ISettingsConverter
                 var objectiveSettingsFile = Path.Combine(objectiveSettingsDirectory, "OBJ_Objective.json");
                 var objectiveSettings = new Dictionary<string, object?>
                 {
-                    ["Objective"] = objectiveProperty,
+                    ["Objective"] = objectiveName,
                     [IsMultiProperty] = DefaultIsMulti,
                     [CanPhotomanipulateProperty] = canPhotomanipulate,
                     [IlluminationMagnificationProperty] = DefaultIlluminationMagnification,
@@ -551,19 +551,19 @@ public class SettingsConverterV3_0_0 : ISettingsConverter
                 stageSettings.Remove(StackDirectionProperty);
                 Json.SaveToJsonFile(stageSettingsFile, stageSettings);
 
-                foreach (var microscopeSettingsDirectory in Directory.GetDirectories(objectiveDirectory))
+                foreach (var objectiveSettingsDirectory in Directory.GetDirectories(objectiveDirectory))
                 {
-                    logManager?.Debug($"Converting directory {Path.GetFileName(microscopeSettingsDirectory)}");
+                    logManager?.Debug($"Converting directory {Path.GetFileName(objectiveSettingsDirectory)}");
 
-                    var componentSettingsFile = Path.Combine(microscopeSettingsDirectory, "STAGE_Objective.json");
-                    var componentSettings = new Dictionary<string, object?>
+                    var stageObjectiveSettingsFile = Path.Combine(objectiveSettingsDirectory, "STAGE_Objective.json");
+                    var stageObjectiveSettings = new Dictionary<string, object?>
                     {
                         [PositionXLimitProperty] = stageXLimit.DeepClone(),
                         [PositionYLimitProperty] = stageYLimit.DeepClone(),
                         [PositionZLimitProperty] = stageZLimit.DeepClone(),
                         [StackDirectionProperty] = stageDirection.DeepClone(),
                     };
-                    Json.SaveToJsonFile(componentSettingsFile, componentSettings);
+                    Json.SaveToJsonFile(stageObjectiveSettingsFile, stageObjectiveSettings);
                 }
             }
 
@@ -616,11 +616,11 @@ public class SettingsConverterV3_0_0 : ISettingsConverter
             }
 
             var userSettingsDirectory = Path.Combine(settingsDirectory, UserDirectory);
-            foreach (var microscopeSettingsDirectory in Directory.GetDirectories(userSettingsDirectory))
+            foreach (var userDirectory in Directory.GetDirectories(userSettingsDirectory))
             {
-                logManager?.Debug($"Converting directory {Path.GetFileName(microscopeSettingsDirectory)}");
+                logManager?.Debug($"Converting directory {Path.GetFileName(userDirectory)}");
 
-                foreach (var cameraPreset in Directory.GetFiles(microscopeSettingsDirectory))
+                foreach (var cameraPreset in Directory.GetFiles(userDirectory))
                 {
                     // Only storage and camera presets are converted here; other presets are left
                     // for later steps. The first converter error stops the whole conversion with
@@ -793,20 +793,20 @@ public class SettingsConverterV3_0_0 : ISettingsConverter
             {
                 logManager?.Debug($"Converting directory {Path.GetFileName(userDirectory)}");
                 var currentIllumSettings = new Dictionary<string, List<string>>();
-                foreach (var cameraPreset in Directory.GetFiles(userDirectory))
+                foreach (var presetFile in Directory.GetFiles(userDirectory))
                 {
-                    var fileName = Path.GetFileName(cameraPreset);
+                    var fileName = Path.GetFileName(presetFile);
                     if (fileName.StartsWith(IlluminationModulePrefix) &&
                         fileName.EndsWith(IlluminationSettingsFileSuffix))
                     {
                         var illumChannelPresetName = fileName[..^IlluminationSettingsFileSuffix.Length];
                         currentIllumSettings[illumChannelPresetName] = new List<string>();
-                        var params2 = Json.LoadFromJsonFile<JsonObject>(cameraPreset)!;
+                        var params2 = Json.LoadFromJsonFile<JsonObject>(presetFile)!;
                         // Each preset item must have a Name; a missing Name or Items property
                         // throws. Duplicate names are kept as they are.
-                        foreach (var objectiveName in params2[ItemsProperty]!.AsArray())
+                        foreach (var presetItem in params2[ItemsProperty]!.AsArray())
                         {
-                            currentIllumSettings[illumChannelPresetName].Add(objectiveName![NameProperty]!.GetValue<string>());
+                            currentIllumSettings[illumChannelPresetName].Add(presetItem![NameProperty]!.GetValue<string>());
                         }
                     }
                 }
@@ -818,7 +818,7 @@ public class SettingsConverterV3_0_0 : ISettingsConverter
                     // CreateDirectory does nothing when User\<user>\Objective\<objective> already
                     // exists, and the files below overwrite existing ones.
                     Directory.CreateDirectory(objectiveSettingsDirectory2);
-                    var objectiveSettings = new Dictionary<string, object?>
+                    var immersionMediumSettings = new Dictionary<string, object?>
                     {
                         [ItemsProperty] = new List<Dictionary<string, object?>>
                         {
@@ -860,7 +860,7 @@ public class SettingsConverterV3_0_0 : ISettingsConverter
 
                         Json.SaveToJsonFile(Path.Combine(objectiveSettingsDirectory2, $"{illumChannelName}{IlluminationSettingsFileSuffix}"), illumChannelSettings2);
                     }
-                    Json.SaveToJsonFile(Path.Combine(objectiveSettingsDirectory2, ImmersionMediumSettingsFile), objectiveSettings);
+                    Json.SaveToJsonFile(Path.Combine(objectiveSettingsDirectory2, ImmersionMediumSettingsFile), immersionMediumSettings);
                 }
             }
 

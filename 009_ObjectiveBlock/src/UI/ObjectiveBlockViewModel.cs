@@ -43,7 +43,7 @@ public class ObjectiveBlockViewModel : BaseViewModel
         ImmersionMediumSettingsListBox =
             new UserSettingsListBoxViewModel<
                 ImmersionMediumUserSettings, ImmersionMediumSettingsViewModel>(objectiveBlock.ImmersionMediumSettings,
-                services, ImmersionMediumSettingsConversionManager, CreateCameraSettingsViewModel);
+                services, ImmersionMediumSettingsConversionManager, CreateImmersionMediumSettingsViewModel);
         SetMediumCommand = new ViewModelCommand(SetMedium);
         ExchangeBlockCommand = new ViewModelCommand(ExchangeBlock);
     }
@@ -172,6 +172,6 @@ public class ObjectiveBlockViewModel : BaseViewModel
         _blockExchangeService.ExchangeBlock();
     }
 
-    private ImmersionMediumSettingsViewModel CreateCameraSettingsViewModel(ImmersionMediumUserSettings model) => 
+    private ImmersionMediumSettingsViewModel CreateImmersionMediumSettingsViewModel(ImmersionMediumUserSettings model) => 
         new ImmersionMediumSettingsViewModel(model, _services, _objectiveBlock.AvailableViews);
 }

@@ -201,8 +201,7 @@ namespace StageXYZ.UI {
 
         /// <inheritdoc/>
         protected override void LoadModelToEdition() {
-            // Must retype as string to disambiguate usage.
-            StepEdit = (string)$"{Model.Step:0.###}";
+            StepEdit = $"{Model.Step:0.###}";
             // The plane count is written as plain integer text so that it parses back with
             // ParseIntArithmetic.
             PlanesEdit = Convert.ToString(Model.Planes);
@@ -216,8 +215,7 @@ namespace StageXYZ.UI {
         public string? ValidateStepEdit() {
             // Step must be between 0 and 100 µm with up to 3 decimals, which matches the "0.###"
             // format used when loading it.
-            string? error = Number.ValidateArithmetic(_stepEdit, "µm", 3, min: 0, max: 100);
-            return error ?? null;
+            return Number.ValidateArithmetic(_stepEdit, "µm", 3, min: 0, max: 100);
         }
 
         /// <summary>
@@ -226,8 +224,7 @@ namespace StageXYZ.UI {
         public string? ValidatePlanesEdit() {
             // The plane count is whole, with no unit, and must be between 1 and 10000, so Range is
             // never negative.
-            string? error = Number.ValidateArithmetic(_planesEdit, "", 0, min: 1, max: 10000);
-            return error ?? null;
+            return Number.ValidateArithmetic(_planesEdit, "", 0, min: 1, max: StageXYZDevice.MaxPlaneCount);
         }
 
         /// <inheritdoc />

@@ -498,12 +498,12 @@ public class RangeXYEditorViewModel : BaseEditionViewModel<PositionUserSettings>
         var minY = RangeXYMarkersEdit.Min(m => m.Y);
         var maxY = RangeXYMarkersEdit.Max(m => m.Y);
 
-        // "way" flags include the current extreme and "very" flags exceed it. A corner needs to be
+        // "in" flags include the current extreme and "very" flags exceed it. A corner needs to be
         // strictly beyond on at least one axis. For example, with X equal to maxX and Y below
         // minY, the result is TopLeft.
-        var wayMaxX = _stagePosition!.Item1 >= maxX;
+        var inMaxX = _stagePosition!.Item1 >= maxX;
         var veryMaxX = _stagePosition.Item1 > maxX;
-        var wayMinX = _stagePosition.Item1 <= minX;
+        var inMinX = _stagePosition.Item1 <= minX;
         var veryMinX = _stagePosition.Item1 < minX;
         var inMinY = _stagePosition.Item2 <= minY;
         var veryMinY = _stagePosition.Item2 < minY;
@@ -512,19 +512,19 @@ public class RangeXYEditorViewModel : BaseEditionViewModel<PositionUserSettings>
 
         // Corners are tested before single sides, so a position beyond the box on both axes always
         // becomes a corner. A position inside the box on both axes gives GridInvalid.
-        if ((wayMaxX && veryMinY) || (veryMaxX && inMinY))
+        if ((inMaxX && veryMinY) || (veryMaxX && inMinY))
         {
             CurrentRangeXYMarkerType = RangeMarkerSetterType.GridTopLeft;
         }
-        else if ((wayMinX && veryMaxY) || (veryMinX && inMaxY))
+        else if ((inMinX && veryMaxY) || (veryMinX && inMaxY))
         {
             CurrentRangeXYMarkerType = RangeMarkerSetterType.GridBottomRight;
         }
-        else if ((wayMinX && veryMinY) || (veryMinX && inMinY))
+        else if ((inMinX && veryMinY) || (veryMinX && inMinY))
         {
             CurrentRangeXYMarkerType = RangeMarkerSetterType.GridTopRight;
         }
-        else if ((wayMaxX && veryMaxY) || (veryMaxX && inMaxY))
+        else if ((inMaxX && veryMaxY) || (veryMaxX && inMaxY))
         {
             CurrentRangeXYMarkerType = RangeMarkerSetterType.GridBottomLeft;
         }

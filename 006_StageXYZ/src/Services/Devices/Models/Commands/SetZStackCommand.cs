@@ -26,8 +26,8 @@ internal class SetZStackCommand : BaseCommand<StageXYZDevice>
     public override IResponse Apply(StageXYZDevice source, CancellationToken ct)
     {
         // Find the z-stack settings
-        var zstepperSettings = source.ZStackSettings.GetItem(Name);
-        if (zstepperSettings is null)
+        var zStackSettings = source.ZStackSettings.GetItem(Name);
+        if (zStackSettings is null)
         {
             return new BaseResponse($"Z-Stack settings '{Name}' does not exist.");
         }
@@ -59,21 +59,21 @@ internal class SetZStackCommand : BaseCommand<StageXYZDevice>
         }
 
         // Apply the changes
-        lock (zstepperSettings.ObjectLock)
+        lock (zStackSettings.ObjectLock)
         {
             // Fields are written under the item's ObjectLock. Clone takes the same lock, so a
             // clone never holds a half-applied change.
             if (NewName is not null)
             {
-                zstepperSettings.Name = NewName;
+                zStackSettings.Name = NewName;
             }
             if (Step is not null)
             {
-                zstepperSettings.Step = Step.Value;
+                zStackSettings.Step = Step.Value;
             }
             if (Planes is not null)
             {
-                zstepperSettings.Planes = Planes.Value;
+                zStackSettings.Planes = Planes.Value;
             }
         }
 

@@ -194,7 +194,7 @@ namespace Photomanipulation.Models.Commands
                 return $"Height value '{height}' must be divisible by step size value '{stepSize}'.";
             // Rounding absorbs double division error so that, for example, a 19.9999 result counts
             // as 20 lines rather than truncating to 19.
-            int lineCount = (int)Math.Round((double)(height / stepSize));
+            int lineCount = (int)Math.Round(height / stepSize);
             if (lineCount > 100)
                 return $"The number of lines calculated from height and step size values must not exceed 100. Currently calculated line count is {lineCount}.";
 

@@ -677,8 +677,7 @@ public class IlluminationModuleDevice : BaseDevice<IIlluminationModuleDriver>, I
             }
             else
             {
-                IReadOnlyList<IlluminationUserSettings> enumSettings =new IlluminationUserSettings[] {IlluminationSettings.GetItem(illuminationName)};
-                settings = enumSettings;
+                settings = new IlluminationUserSettings[] {IlluminationSettings.GetItem(illuminationName)};
             }
             // With a name given, an unknown name becomes a single null entry, caught here before
             // any change is made.

@@ -75,11 +75,9 @@ namespace MicroscopeCommon.Utilities
 
             try
             {
-                Socket s = this.socket;
-                IPAddress address = ip;
                 // Only SocketException is caught. Any other exception from Connect reaches the
                 // caller, and connected stays false.
-                s.Connect(new IPEndPoint(address, this.port));
+                this.socket.Connect(new IPEndPoint(ip, this.port));
             }
             catch (SocketException)
             {

@@ -405,7 +405,7 @@ namespace MicroscopeCommon.Services.Devices
         /// -1 waits without limit. Success needs both Ready and a successful last task.
         /// Disconnected is reported ahead of a task error.
         /// </summary>
-        public DeviceTaskResult WaitReady(int timeout = -1)
+        public DeviceTaskResult WaitReady(int timeout = Timeout.Infinite)
         {
             if (!_taskCompletedEvent.Wait(timeout))
             {

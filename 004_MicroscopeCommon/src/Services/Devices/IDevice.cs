@@ -41,5 +41,5 @@ public interface IDevice : IAdvancedModifiable, ICommandExecutor, IUserSettingsO
 
   DeviceTaskResult Ping();
 
-  DeviceTaskResult WaitReady(int timeout = -1);
+  DeviceTaskResult WaitReady(int timeout = Timeout.Infinite);
 }

@@ -11,8 +11,8 @@ namespace MicroscopeCommon.Services.Devices.Commands
     {
         public override IResponse Apply(IDevice source, CancellationToken ct)
         {
-            // Passing -1 waits with no time limit, and the cancellation token is not passed on.
-            return new BaseResponse(source.WaitReady(-1));
+            // Timeout.Infinite waits with no time limit, and the cancellation token is not passed on.
+            return new BaseResponse(source.WaitReady(Timeout.Infinite));
         }
     }
 }

@@ -20,8 +20,7 @@ namespace ImageViewer.UI.PhotomanipulationExtension
         }
         public override BaseImageOverlay GenerateOverlay(ImageDisplayViewModel imageDisplay)
         {
-            var photomanOverlay = ViewModel.CreateNewOverlay(imageDisplay);
-            return new PhotomanipulationOverlay(imageDisplay, photomanOverlay);
+            return new PhotomanipulationOverlay(imageDisplay, ViewModel.CreateNewOverlay(imageDisplay));
         }
 
 

@@ -69,9 +69,9 @@ namespace Camera
             ComponentUIBundle result = base.GetUI();
             // A non-null return is an error message. On success, path is used as the absolute
             // image source of the window.
-            string image = Services.SettingsManager.GetComponentImage(Name, out string path);
-            if (image != null)
-                throw new Exception(image);
+            string error = Services.SettingsManager.GetComponentImage(Name, out string path);
+            if (error != null)
+                throw new Exception(error);
             CameraWindow cameraWindow = new CameraWindow(DeviceViewModel, path, _imageViewerComponent.ImageViewerContainerControl);
             MenuItem saveCameraOffsetMenuItem = new()
             {

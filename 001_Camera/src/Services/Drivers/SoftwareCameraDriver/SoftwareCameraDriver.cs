@@ -140,7 +140,7 @@ public class SoftwareCameraDriver : ICameraDriver
         int viewCount = view1 && view2 ? 2 : 1;
 
         // Two bytes per pixel, e.g. 2048 x 2048 gives 8388608 bytes.
-        int channelSizeInBytes = aoiWidth * aoiHeight * 2;
+        int channelSizeInBytes = aoiWidth * aoiHeight * BytesPerPixel;
         // The extra 1000 bytes let each frame copy start at a random offset so successive frames
         // differ without new random data.
         byte[] randomBytes = new byte[channelSizeInBytes + 1000];
@@ -166,7 +166,7 @@ public class SoftwareCameraDriver : ICameraDriver
                             Marshal.Copy(randomBytes, randomOffset, sourcePtr, channelSizeInBytes);
 
                             // Stride is the row width in bytes at two bytes per pixel.
-                            var error = buffer.WriteImage(channel, v, sourcePtr, aoiWidth * 2, false);
+                            var error = buffer.WriteImage(channel, v, sourcePtr, aoiWidth * BytesPerPixel, false);
 
                             if (error != null)
                             {

@@ -42,7 +42,7 @@ namespace FilterWheel.Services.Devices
             // The device owns the pending list. Active starts as the same instance, so nothing
             // counts as pending until a freeze separates them.
             _pendingFilterUserSettings = new UserSettingsList<FilterUserSettings>("Filter");
-            ((ModifiableObject)_pendingFilterUserSettings).SetOwner(this);
+            _pendingFilterUserSettings.SetOwner(this);
             _activeFilterUserSettings = _pendingFilterUserSettings;
         }
 
@@ -191,10 +191,10 @@ namespace FilterWheel.Services.Devices
             // Assigned before the lookup so the out value is set even when the name is unknown.
             description = "";
 
-            var allowedSettings = _activeFilterUserSettings.GetItem(settings);
-            if (allowedSettings == null) return $"Filter settings '{settings}' does not exit.";
+            var filterSettings = _activeFilterUserSettings.GetItem(settings);
+            if (filterSettings == null) return $"Filter settings '{settings}' does not exit.";
 
-            description = $"pos: {allowedSettings.Position}";
+            description = $"pos: {filterSettings.Position}";
 
             return null;
         }
@@ -204,16 +204,16 @@ namespace FilterWheel.Services.Devices
             var error = base.ConnectTask();
             if (error != null) return error;
 
-            string movePosition;
+            string filterName;
             lock (ObjectLock)
             {
                 // On connect the wheel moves to the filter named in the device user settings. The
                 // name is read under the lock and the move runs outside it.
-                movePosition = _activeDeviceUserSettings.FilterSettings!;
+                filterName = _activeDeviceUserSettings.FilterSettings!;
             }
 
             // Connect fails if that name is missing from the active filter list.
-            return MoveTask(movePosition);
+            return MoveTask(filterName);
         }
 
         protected override string? DisconnectTask()
@@ -244,18 +244,16 @@ namespace FilterWheel.Services.Devices
 
         private string? MoveTask(string filter, bool force = false)
         {
-            FilterUserSettings? position;
+            FilterUserSettings? filterSettings;
             lock (ObjectLock)
             {
-                position = _activeFilterUserSettings.GetItem(filter);
+                filterSettings = _activeFilterUserSettings.GetItem(filter);
             }
             // An unknown name returns before the driver is called, leaving the current filter and
             // position as they were.
-            if (position == null) return $"Filter settings '{filter}' does not exit.";
+            if (filterSettings == null) return $"Filter settings '{filter}' does not exit.";
 
-            var pos = position!.Position;
-
-            var error = MoveToTask(pos, force);
+            var error = MoveToTask(filterSettings.Position, force);
             if (error != null)
             {
                 // After a failed move the wheel may be between filters, so no filter is reported.

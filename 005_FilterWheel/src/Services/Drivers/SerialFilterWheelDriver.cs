@@ -247,7 +247,7 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                         ReadRemainingBytes(serialPortContext.SerialPort);
                         _logManager.Error(
                             $"Filter wheel driver: Error while reading echo when moving to position {position}. {errorMessage} " +
-                            $"Current response: {Convert.ToHexString(_readBuffer.AsSpan(..(int)_readBufferSize))}");
+                            $"Current response: {Convert.ToHexString(_readBuffer.AsSpan(.._readBufferSize))}");
                         return errorMessage;
                     }
                     // Index where the response should begin, right after the echo (or 0 without
@@ -262,7 +262,7 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                             ReadRemainingBytes(serialPortContext.SerialPort);
                             _logManager.Error(
                                 $"Filter wheel driver: Error while reading response when moving to position {position}. {errorMessage} " +
-                                $"Current response: {Convert.ToHexString(_readBuffer.AsSpan(..(int)_readBufferSize))}");
+                                $"Current response: {Convert.ToHexString(_readBuffer.AsSpan(.._readBufferSize))}");
                             return errorMessage;
                         }
 
@@ -273,14 +273,14 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                         if (value == _settings.MoveCommandResponse[^1] &&
                             _readBufferSize >= _settings.MoveCommandResponse.Length)
                         {
-                            int messageStart = (int)_readBufferSize - _settings.MoveCommandResponse.Length;
+                            int messageStart = _readBufferSize - _settings.MoveCommandResponse.Length;
                             // Extra bytes between the echo and the response are logged but still
                             // accepted.
                             if (messageStart != readPosition)
                             {
                                 _logManager.Warn(
                                     $"Filter wheel driver: Unexpected response from filter wheel when moving to position {position}, continuing. " +
-                                    $"Current response: {Convert.ToHexString(_readBuffer.AsSpan(..(int)_readBufferSize))}");
+                                    $"Current response: {Convert.ToHexString(_readBuffer.AsSpan(.._readBufferSize))}");
                             }
 
                             Span<byte> message = _readBuffer.AsSpan(messageStart, _settings.MoveCommandResponse.Length);
@@ -346,7 +346,7 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                 {
                     ReadRemainingBytes(serialPortContext.SerialPort);
                     _logManager.Error("Filter wheel driver: Error while reading echo when getting position. " + errorMessage + " " +
-                                      "Current response: " + Convert.ToHexString(_readBuffer.AsSpan(..(int)_readBufferSize)));
+                                      "Current response: " + Convert.ToHexString(_readBuffer.AsSpan(.._readBufferSize)));
                     return errorMessage;
                 }
                 while (true)
@@ -357,7 +357,7 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                     {
                         ReadRemainingBytes(serialPortContext.SerialPort);
                         _logManager.Error("Filter wheel driver: Error while reading response when getting position. " + errorMessage + " " +
-                                          "Current response: " + Convert.ToHexString(_readBuffer.AsSpan(..(int)_readBufferSize)));
+                                          "Current response: " + Convert.ToHexString(_readBuffer.AsSpan(.._readBufferSize)));
                         return errorMessage;
                     }
                     
@@ -382,7 +382,7 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                     {
                         _logManager.Warn(
                             "Filter wheel driver: Unexpected response from filter wheel when getting position, continuing. " +
-                            "Current response: " + Convert.ToHexString(_readBuffer.AsSpan(..(int)_readBufferSize)));
+                            "Current response: " + Convert.ToHexString(_readBuffer.AsSpan(.._readBufferSize)));
                     }
                 }
             }
@@ -434,7 +434,7 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
             {
                 _logManager.Warn(
                     $"Filter wheel driver: Unexpected echo response from filter wheel when sending command {command}, continuing. " +
-                    $"Current response: {Convert.ToHexString(_readBuffer.AsSpan(..(int)_readBufferSize))}");
+                    $"Current response: {Convert.ToHexString(_readBuffer.AsSpan(.._readBufferSize))}");
             }
         }
 
@@ -457,8 +457,8 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
                     return "Read buffer overflow when reading from serial port.";
                 }
                 
-                serialPort.Read(_readBuffer, (int)_readBufferSize, 1);
-                value = _readBuffer[(int)_readBufferSize++];
+                serialPort.Read(_readBuffer, _readBufferSize, 1);
+                value = _readBuffer[_readBufferSize++];
                 return null;
             }
             catch (TimeoutException)
@@ -476,10 +476,10 @@ internal class SerialFilterWheelDriver : IFilterWheelDriver
     private void ReadRemainingBytes(SerialPort serialPort)
     {
         int count = serialPort.BytesToRead;
-        count = Math.Min(count, _readBuffer.Length - (int)_readBufferSize);
+        count = Math.Min(count, _readBuffer.Length - _readBufferSize);
         if (count > 0)
         {
-            serialPort.Read(_readBuffer, (int)_readBufferSize, count);
+            serialPort.Read(_readBuffer, _readBufferSize, count);
             _readBufferSize += count;
         }
     }

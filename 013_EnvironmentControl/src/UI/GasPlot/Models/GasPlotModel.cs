@@ -14,7 +14,7 @@ public class GasPlotModel : PlotModel
     {
         IsLegendVisible = false;
         
-        LinearAxis x0 = new()
+        LinearAxis co2Axis = new()
         {
             Position = AxisPosition.Right,
             Key = "CO2",
@@ -23,7 +23,7 @@ public class GasPlotModel : PlotModel
             MajorStep = 2,
             MinorStep = 0.5,
         };
-        LinearAxis x1 = new()
+        LinearAxis o2Axis = new()
         {
             Position = AxisPosition.Left,
             Key = "O2",
@@ -32,7 +32,7 @@ public class GasPlotModel : PlotModel
             MajorStep = 5,
             MinorStep = 1
         };
-        LinearAxis xtime = new()
+        LinearAxis timeAxis = new()
         {
             Position = AxisPosition.Bottom,
             Key = "Time",
@@ -43,9 +43,9 @@ public class GasPlotModel : PlotModel
         };
         
         Axes.Clear();
-        Axes.Add(x0);
-        Axes.Add(x1);
-        Axes.Add(xtime);
+        Axes.Add(co2Axis);
+        Axes.Add(o2Axis);
+        Axes.Add(timeAxis);
 
         DataSeriesCO2 = new LineSeries()
         {

@@ -448,7 +448,7 @@ namespace AcquisitionController.Services.Devices
                     PulsedIlluminationEnabled,
                     (double)illuminationMagnification,
                     (double)refractiveIndex,
-                    (double)scanRangeUm);
+                    scanRangeUm);
 
             }
 
@@ -523,7 +523,7 @@ namespace AcquisitionController.Services.Devices
                     RefractiveIndex = (double)refractiveIndex,
 
                     // Physical parameters.
-                    ScanRange = (double)scanRangeUm,
+                    ScanRange = scanRangeUm,
                     ExposureTime = overrideExposureTime ?? exposureSetting.ExposureTime,
 
                     // Camera switches.
@@ -800,7 +800,7 @@ namespace AcquisitionController.Services.Devices
 
                 // The scanner factor is scaled by detection magnification relative to 25. For
                 // example, a magnification of 50 doubles PhotomanScannerFactor.
-                var photomanScannerFactor = _deviceSettings.PhotomanScannerFactor * ((double)detectionMagnification / 25.0);
+                var photomanScannerFactor = _deviceSettings.PhotomanScannerFactor * ((double)detectionMagnification / AcquisitionParametersILM2.PhotomanReferenceMagnification);
 
                 acqParams.PhotomanScanner1Offset = photomanipulationBaseOffset.Scanner1Offset + photomanipulationOffsetY * photomanScannerFactor;
                 acqParams.PhotomanScanner2Offset = photomanipulationBaseOffset.Scanner2Offset - photomanipulationOffsetX * photomanScannerFactor;

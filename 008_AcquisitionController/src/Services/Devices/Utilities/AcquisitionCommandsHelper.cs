@@ -1288,7 +1288,7 @@ internal static class AcquisitionCommandsHelper
         for (var i = 0; i < ScannerCount; i++)
         {
             // Scanner index i maps to the configured AO channel of scanner i + 1.
-            var index = (byte)GetScannerAOChannel(i, settings);       // Channel index
+            var index = GetScannerAOChannel(i, settings);       // Channel index
 
             // The delta is per scanner. Both lists must hold at least ScannerCount entries, in the
             // order scanner 1 to 4.

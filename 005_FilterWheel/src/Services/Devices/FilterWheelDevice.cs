@@ -268,13 +268,7 @@ namespace FilterWheel.Services.Devices
 
         public DeviceTaskResult MoveTo(int position, bool force = false)
         {
-            return InvokeTask(() =>
-            {
-                var previousPosition = CurrentPosition;
-                var error = MoveToTask(position, force);
-                if (error != null || previousPosition != position) CurrentFilter = null;
-                return error;
-            }, nameof(MoveTo));
+            return InvokeTask(() => MoveToTask(position, force), nameof(MoveTo));
         }
 
         private string? MoveToTask(int position, bool force)
@@ -286,11 +280,14 @@ namespace FilterWheel.Services.Devices
             var driverError = Driver.Move(position);
             if (driverError != null)
             {
-                // The slot is unknown after a driver error.
+                // The slot, and so the filter, is unknown after a driver error.
                 CurrentPosition = null;
+                CurrentFilter = null;
                 return driverError;
             }
 
+            // A filter name holds only for its slot; MoveTask names the filter again after this.
+            if (CurrentPosition != position) CurrentFilter = null;
             CurrentPosition = position;
             return null;
         }

@@ -313,11 +313,11 @@ namespace MicroscopeCommon.Services.Devices
                         DeviceTaskState = new DeviceTaskState(error == null ? DeviceTaskStatus.Success : DeviceTaskStatus.Error, taskName, executionTime, error);
                     }
 
-                    // Now it is safe to set the completed event
-                    _finishedTaskState = DeviceTaskState;
-
+                    // Now it is safe to set the completed event, or hand a synchronous caller its
+                    // state before a later update can replace it.
                     if (synchronous)
                     {
+                        _finishedTaskState = DeviceTaskState;
                         _taskFinishedEvent.Set();
                     }
                     else

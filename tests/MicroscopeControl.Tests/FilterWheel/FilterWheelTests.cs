@@ -15,13 +15,19 @@ public class FilterWheelTests
         Assert.True(response["Success"]!.GetValue<bool>(), (string?)response["ErrorMessage"]);
 
     /// <summary>
-    /// Starts the wheel as the program does, over the sample settings with ILFW_Driver.json replaced.
+    /// Initializes the wheel as the program does, over the sample settings with ILFW_Driver.json replaced.
     /// </summary>
-    private static FilterWheelComponent StartWheel(TestMicroscope microscope, string driverJson)
+    private static FilterWheelComponent InitializeWheel(TestMicroscope microscope, string driverJson)
     {
         File.WriteAllText(Path.Combine(microscope.SettingsDirectory, "Drivers", "Software", "ILFW_Driver.json"), driverJson);
         var wheel = new FilterWheelComponent();
         Assert.Null(wheel.Initialize("ILFW", "Filter wheel", microscope.Services));
+        return wheel;
+    }
+
+    private static FilterWheelComponent StartWheel(TestMicroscope microscope, string driverJson)
+    {
+        var wheel = InitializeWheel(microscope, driverJson);
         Assert.Null(wheel.Start());
         return wheel;
     }
@@ -97,10 +103,8 @@ public class FilterWheelTests
     public void SerialDriverWithoutItsPortFailsToConnectAndShutsDown()
     {
         using var microscope = TestMicroscope.Start();
-        File.WriteAllText(Path.Combine(microscope.SettingsDirectory, "Drivers", "Software", "ILFW_Driver.json"),
+        var wheel = InitializeWheel(microscope,
             """{"DriverType":"SerialFilterWheel","VIDs":[],"PIDs":[],"SNs":[],"COM":"/dev/no-such-wheel","BaudRate":9600,"ReadTimeout":500,"MoveCommandPrefix":"P","MoveCommandSuffix":"\r","MoveCommandResponse":"OK\r","GetPositionCommand":"P?\r","Echo":false}""");
-        var wheel = new FilterWheelComponent();
-        Assert.Null(wheel.Initialize("ILFW", "Filter wheel", microscope.Services));
         Assert.Contains("Cannot connect to serial filter wheel.", wheel.Start());
         Assert.Equal(DeviceStatus.Disconnected, wheel.Device.DeviceStatus);
         wheel.Dispose();

@@ -443,14 +443,14 @@ public class SmarActMCS2 : ISmarActMCS
     }
 
     /// <summary>
-    /// Polls with a zero timeout until the queue reports empty. Any other error code, other than
-    /// timeout, keeps the loop running.
+    /// Polls with a zero timeout while events are returned, so an empty queue or a polling error
+    /// ends the loop.
     /// </summary>
     private void FlushEvents()
     {
-        uint returnCode = 0;
+        uint returnCode = SmarActCTL.ERROR_NONE;
         
-        while (returnCode != SmarActCTL.ERROR_TIMEOUT)
+        while (returnCode == SmarActCTL.ERROR_NONE)
         {
             returnCode = SmarActCTL.WaitForEvent(_dHandle, 0, out uint timeout, out uint type, out int i0, out long i1);
         }

@@ -135,4 +135,27 @@ public class MicroscopeControlTests
             Directory.Delete(directory, true);
         }
     }
+
+    [Fact]
+    public void RegionSettingsAreConvertedWithNoMicroscopeFolder()
+    {
+        var directory = Directory.CreateTempSubdirectory("mctests-v310-").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(directory, "Microscope"));
+            Directory.CreateDirectory(Path.Combine(directory, "User", "Default"));
+            File.WriteAllText(Path.Combine(directory, "Microscope", "ApplicationSettings.json"), """{"Version":"3.0.0"}""");
+            var regionsFile = Path.Combine(directory, "User", "Default", "PHMAN_RegionSettings.json");
+            File.WriteAllText(regionsFile, """{"Items":[],"Version":"3.0.0"}""");
+
+            Assert.Null(new SettingsConverterV3_1_0().Convert(directory, null));
+
+            var regions = Json.LoadFromJsonFile<JsonObject>(regionsFile);
+            Assert.Equal(["Rectangle", "Ellipse"], regions["Items"]!.AsArray().Select(item => (string)item!["Type"]!));
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
 }

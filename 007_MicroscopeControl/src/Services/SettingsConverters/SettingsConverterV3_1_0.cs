@@ -40,36 +40,33 @@ public class SettingsConverterV3_1_0 :ISettingsConverter
                 // Overwrites any existing value, not only a missing one.
                 commandServer["TimeLapseControllerName"] = "TLAPSE";
                 Json.SaveToJsonFile(commandServerPath, commandServer);
-                
-                logManager?.Debug($"Converting region user settings");
-                // This loop sits inside the microscope loop, so user region files are converted
-                // once per microscope folder. With two microscope folders, each file passes
-                // through the converter twice.
-                foreach (string userDir in Directory.GetDirectories(Path.Combine(settingsDirectory, "User")))
-                {
-                    logManager?.Debug($"Converting directory {Path.GetFileName(userDir)}");
-                    foreach (string file in Directory.GetFiles(userDir))
-                    {
-                        
-                        // Matches any file name ending in RegionSettings.json, including a file
-                        // named exactly that. The check is case-sensitive.
-                        if (Path.GetFileName(file).EndsWith("RegionSettings.json"))
-                        {
-                            var data = File.ReadAllText(file);
-                            string? convertedSettings = null;
-                            // The first region converter error aborts the run, leaving files
-                            // already rewritten and skipping the version update.
-                            var error = new Photomanipulation.Services.SettingsConverters.RegionSettingsConverterV3_1_0().Convert(data, out convertedSettings, logManager);
-                            if (error != null)
-                            {
-                                return error;
-                            }
-                            File.WriteAllText(file, convertedSettings);
-                        }
-                        
-                    }
-                }
+            }
 
+            logManager?.Debug($"Converting region user settings");
+            // User region files are converted once, after the microscope folders.
+            foreach (string userDir in Directory.GetDirectories(Path.Combine(settingsDirectory, "User")))
+            {
+                logManager?.Debug($"Converting directory {Path.GetFileName(userDir)}");
+                foreach (string file in Directory.GetFiles(userDir))
+                {
+                    
+                    // Matches any file name ending in RegionSettings.json, including a file
+                    // named exactly that. The check is case-sensitive.
+                    if (Path.GetFileName(file).EndsWith("RegionSettings.json"))
+                    {
+                        var data = File.ReadAllText(file);
+                        string? convertedSettings = null;
+                        // The first region converter error aborts the run, leaving files
+                        // already rewritten and skipping the version update.
+                        var error = new Photomanipulation.Services.SettingsConverters.RegionSettingsConverterV3_1_0().Convert(data, out convertedSettings, logManager);
+                        if (error != null)
+                        {
+                            return error;
+                        }
+                        File.WriteAllText(file, convertedSettings);
+                    }
+                    
+                }
             }
 
 
